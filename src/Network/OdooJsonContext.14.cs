@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace MelbeNor.Network;
+
+// Source-generated metadata for every message root passed to the serializer: a type used as a root
+// but not listed here has no metadata, so serializing it through this context fails at runtime. A
+// list sent as the top-level body counts as its own root, hence the separate List entries. Snake
+// case maps a property such as SessionId to "session_id", so renaming a C# property changes the
+// wire key. Null properties are left out when writing, so the server sees a missing key, not null.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(TermsAcceptRequest))]
+[JsonSerializable(typeof(TermsAcceptResponse))]
+[JsonSerializable(typeof(OdooAuthBody))]
+[JsonSerializable(typeof(AuthResponse))]
+[JsonSerializable(typeof(List<ActivityEntry>))]
+[JsonSerializable(typeof(List<ScreenshotUploadRequest>))]
+[JsonSerializable(typeof(ProjectsResponse))]
+[JsonSerializable(typeof(SessionStartRequest))]
+[JsonSerializable(typeof(SessionStartResponse))]
+[JsonSerializable(typeof(ActiveSessionResponse))]
+[JsonSerializable(typeof(SessionStopRequest))]
+[JsonSerializable(typeof(SessionStopResponse))]
+[JsonSerializable(typeof(SessionPauseRequest))]
+[JsonSerializable(typeof(SessionPauseResponse))]
+[JsonSerializable(typeof(ActivityBulkRequest))]
+[JsonSerializable(typeof(ActivityBulkResponse))]
+[JsonSerializable(typeof(ScreenshotUploadRequest))]
+[JsonSerializable(typeof(ScreenshotUploadResponse))]
+[JsonSerializable(typeof(ConfigResponse))]
+[JsonSerializable(typeof(CaptionRequest))]
+[JsonSerializable(typeof(CaptionResponse))]
+[JsonSerializable(typeof(RecordedTourCreateRequest))]
+[JsonSerializable(typeof(RecordedTourCreateResponse))]
+[JsonSerializable(typeof(TourCategoryListResponse))]
+[JsonSerializable(typeof(RecordedTourListResponse))]
+[JsonSerializable(typeof(RecordedTourFetchResponse))]
+[JsonSerializable(typeof(TokenExchangeRequest))]
+[JsonSerializable(typeof(TokenExchangeResponse))]
+[JsonSerializable(typeof(TourTagListResponse))]
+[JsonSerializable(typeof(TourTagOption))]
+[JsonSerializable(typeof(TourTagCreateRequest))]
+[JsonSerializable(typeof(OdooAttachmentResponse))]
+[JsonSerializable(typeof(AttachImageRequest))]
+[JsonSerializable(typeof(Drawings.CurrentSetResponse))]
+[JsonSerializable(typeof(Drawings.DrawingProjectsResponse))]
+[JsonSerializable(typeof(Drawings.DrawingChangesResponse))]
+[JsonSerializable(typeof(DocsLinkRequest))]
+[JsonSerializable(typeof(DocsLinkResponse))]
+[JsonSerializable(typeof(UpdateChannelResponse))]
+[JsonSerializable(typeof(Drawings.WebSessionRequest))]
+[JsonSerializable(typeof(Drawings.WebSessionResponse))]
+[JsonSerializable(typeof(WhoAmIResponse))]
+[JsonSerializable(typeof(SyncFileBeginRequest))]
+[JsonSerializable(typeof(SyncFileBeginResponse))]
+[JsonSerializable(typeof(SyncFilePutResponse))]
+[JsonSerializable(typeof(SyncErrorBody))]
+[JsonSerializable(typeof(DcrContextResponse))]
+[JsonSerializable(typeof(DcrDetailEnvelope))]
+[JsonSerializable(typeof(DcrDetailCreateRequest))]
+[JsonSerializable(typeof(DcrLineAddRequest))]
+[JsonSerializable(typeof(DcrLineAddResponse))]
+[JsonSerializable(typeof(DcrLineUpdateRequest))]
+[JsonSerializable(typeof(DcrLineUpdateResponse))]
+[JsonSerializable(typeof(DcrPhotoUploadRequest))]
+[JsonSerializable(typeof(DcrPhotoUploadResponse))]
+[JsonSerializable(typeof(DcrSubmitRequest))]
+[JsonSerializable(typeof(DcrSubmitResponse))]
+internal partial class OdooJsonContext : JsonSerializerContext { }

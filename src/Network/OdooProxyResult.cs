@@ -1,0 +1,4 @@
+namespace MelbeNor.Network;
+
+/// <summary>Result of one proxied verb.</summary>
+internal sealed record OdooProxyResult(bool Ok, int Status, string BodyJson, string Error);

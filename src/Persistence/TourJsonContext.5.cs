@@ -1,0 +1,20 @@
+#pragma warning disable CS8765
+
+using System.Text.Json.Serialization;
+
+namespace MelbeNor.Persistence;
+
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(TourLocalMetadata))]
+[JsonSerializable(typeof(TourExportPayload))]
+[JsonSerializable(typeof(TourShot))]
+[JsonSerializable(typeof(TourTag))]
+[JsonSerializable(typeof(TourSection))]
+[JsonSerializable(typeof(TourRelatedLink))]
+[JsonSerializable(typeof(PushDirMetadata))]
+[JsonSerializable(typeof(PushDirStep))]
+internal partial class TourJsonContext : JsonSerializerContext
+{
+}
