@@ -11,3 +11,11 @@ internal interface IForegroundAppTracker
     void Stop();
     event EventHandler<AppEntry>? AppSwitched;
 }
+
+/// <summary>The app that was in front from StartedAt until EndedAt.</summary>
+internal sealed record AppEntry(
+    string AppName,
+    string WindowTitle,
+    string? ProcessName,
+    DateTimeOffset StartedAt,
+    DateTimeOffset EndedAt);

@@ -4,6 +4,10 @@ namespace MelbeNor.Dcr;
 
 internal sealed record LocalDcrLine
 {
+    public const string StatusPending = DcrSyncStatus.Pending;
+    public const string StatusSynced = DcrSyncStatus.Synced;
+    public const string StatusError = DcrSyncStatus.Error;
+
     /// <summary>
     /// Each new record gets a fresh GUID, while copies made with 'with' keep it, so edits stay one
     /// line.

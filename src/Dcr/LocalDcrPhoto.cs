@@ -4,6 +4,9 @@ namespace MelbeNor.Dcr;
 
 internal sealed record LocalDcrPhoto
 {
+    public const string StatusSynced = DcrSyncStatus.Synced;
+    public const string StatusError = DcrSyncStatus.Error;
+
     public string LocalId { get; init; } = Guid.NewGuid().ToString();
     /// <summary>
     /// Defaults to null, unlike DetailLocalId and LocalPath, which start empty.

@@ -41,8 +41,14 @@ internal interface IMarkupOutboxStore
     /// </summary>
     void DeleteMarkups(int sheet, IEnumerable<string> uuids);
 
-    /// <summary>The sheet's sync cursor.</summary>
-    string Cursor(int sheet);
+    /// <summary>The sheet's sync cursor; null before the first pull.</summary>
+    string? Cursor(int sheet);
 
     void SetCursor(int sheet, string since);
+
+    void PutOps(MarkupOp op) => PutOps([op]);
+
+    void PutMarkups(LocalMarkup row) => PutMarkups([row]);
+
+    void DeleteOps(int seq) => DeleteOps([seq]);
 }

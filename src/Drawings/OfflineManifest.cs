@@ -38,11 +38,11 @@ internal sealed record OfflineSheetEntry(
     }
 
     /// <summary>
-    /// FileName is left empty here, so a sheet rebuilt from the manifest does not carry the
-    /// server's file name.
+    /// DownloadUrl is left empty here, so a sheet rebuilt from the manifest does not carry the
+    /// server's download link.
     /// </summary>
     public DrawingSheet AsSheet() => new(SheetRevisionId, DocumentNumber, SheetNo, Revision, Title,
-        Sha256: Sha256, Size: Size, UpdatedAt: UpdatedAt, FileName: string.Empty,
+        Sha256: Sha256, Size: Size, UpdatedAt: UpdatedAt, DownloadUrl: string.Empty,
         ViewerPath: ViewerPath, Discipline: Discipline);
 }
 

@@ -49,3 +49,8 @@ internal sealed record SessionStartRequest(
     [property: JsonPropertyName("task_id")] int? TaskId,
     [property: JsonPropertyName("source")] string Source,
     [property: JsonPropertyName("notes")] string? Notes);
+
+internal sealed record SessionStartResponse(
+    [property: JsonPropertyName("session_id")] int SessionId,
+    [property: JsonPropertyName("state")] string State,
+    [property: JsonPropertyName("start_time")] string StartTime);

@@ -50,3 +50,38 @@ internal sealed record DcrLineAddResponse(
     [property: JsonPropertyName("line_id")] int LineId,
     [property: JsonPropertyName("client_uuid"), JsonConverter(typeof(LooseStringConverter))] string ClientUuid,
     [property: JsonPropertyName("duplicate")] bool? Duplicate);
+
+internal sealed record DcrContextResponse(
+    [property: JsonPropertyName("sites")] List<DcrSite> Sites,
+    [property: JsonPropertyName("categories")] List<DcrCategory> Categories);
+/// <summary>
+/// Id is a non-nullable int, so if the JSON omits it the record is built with 0.
+/// </summary>
+internal sealed record DcrSite(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("name")] [property: JsonConverter(typeof(MelbeNor.Drawings.LooseStringConverter))] string? Name);
+/// <summary>
+/// ParentId stays nullable, so a missing parent binds as null rather than 0.
+/// </summary>
+internal sealed record DcrCategory(
+    [property: JsonPropertyName("id")] int Id,
+    [property: JsonPropertyName("name")] [property: JsonConverter(typeof(MelbeNor.Drawings.LooseStringConverter))] string? Name,
+    [property: JsonPropertyName("complete_name")] [property: JsonConverter(typeof(MelbeNor.Drawings.LooseStringConverter))] string? CompleteName,
+    [property: JsonPropertyName("parent_id")] [property: JsonConverter(typeof(OdooMany2OneIdConverter))] int? ParentId);
+/// <summary>
+/// Every member is optional, so a response that carries only a report id still binds.
+/// </summary>
+internal sealed record DcrDetailEnvelope(
+    [property: JsonPropertyName("report_id")] [property: JsonConverter(typeof(OdooMany2OneIdConverter))] int? ReportId,
+    [property: JsonPropertyName("detail")] DcrDetailDto? Detail,
+    [property: JsonPropertyName("lines")] List<DcrLineDto>? Lines)
+{
+    /// <summary>
+    /// Lines inside Detail take precedence over the top-level list, even when that inner list is
+    /// empty, because ?? only falls through on null. The result is never null: a fresh empty list
+    /// is built on each read when both are absent. JsonIgnore keeps this derived view out of the
+    /// serialized JSON.
+    /// </summary>
+    [JsonIgnore]
+    public IReadOnlyList<DcrLineDto> AllLines => Detail?.Lines ?? Lines ?? new List<DcrLineDto>();
+}

@@ -476,7 +476,7 @@ internal sealed class OdooBusClient : IDisposable
                 }
                 if (watched)
                 {
-                    await _emit(new OdooBusEvent(Kind: BusEventKind.NewMessage, ChannelId: cid));
+                    await _emit(new OdooBusEvent(Kind: BusEventKind.ChatEvent, ChannelId: cid));
                 }
             }
         }

@@ -11,9 +11,10 @@ namespace MelbeNor.Network;
 /// </summary>
 internal sealed class OdooException : Exception
 {
-    internal OdooException(string message, int? statusCode = null)
+    internal OdooException(string message, int? statusCode = null, string? body = null)
         : base(message)
     {
+        Body = body;
         // Null when the failure has no HTTP status, for example a transport error or a JSON-RPC
         // error returned with a success response.
         StatusCode = statusCode;
@@ -23,4 +24,7 @@ internal sealed class OdooException : Exception
     /// Read-only after construction; the message alone is what the user sees.
     /// </summary>
     internal int? StatusCode { get; }
+
+    /// <summary>The raw response text, when the server sent one.</summary>
+    internal string? Body { get; }
 }

@@ -62,6 +62,7 @@ namespace MelbeNor.Network;
 [JsonSerializable(typeof(DcrPhotoUploadResponse))]
 [JsonSerializable(typeof(DcrSubmitRequest))]
 [JsonSerializable(typeof(DcrSubmitResponse))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
 internal partial class OdooJsonContext : JsonSerializerContext
 {
 }

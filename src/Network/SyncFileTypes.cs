@@ -43,3 +43,53 @@ internal enum SyncUploadOutcome
     Failed,
     Unavailable,
 }
+
+/// <summary>One staged file in the upload queue, keyed by its content hash.</summary>
+internal sealed class SyncFileEntry
+{
+    [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("mime")] public string? Mime { get; set; }
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("purpose")] public string Purpose { get; set; } = SyncFilePurpose.Photo;
+    [JsonPropertyName("variant")] public string Variant { get; set; } = "original";
+    [JsonPropertyName("state")] public SyncFileState State { get; set; } = SyncFileState.Pending;
+    [JsonPropertyName("upload_id")] public string? UploadId { get; set; }
+    [JsonPropertyName("offset")] public long Offset { get; set; }
+    [JsonPropertyName("failure")] public string? Failure { get; set; }
+    [JsonPropertyName("restarts")] public int Restarts { get; set; }
+}
+
+/// <summary>The whole upload queue as queue.json holds it: files by hash, and the hashes each tour needs.</summary>
+internal sealed class SyncUploadQueueState
+{
+    [JsonPropertyName("files")] public Dictionary<string, SyncFileEntry> Files { get; set; } = new();
+    [JsonPropertyName("tours")] public Dictionary<string, List<string>> Tours { get; set; } = new();
+}
+
+/// <summary>A non-2xx answer from the resumable upload endpoints, with its parsed error body.</summary>
+internal sealed class SyncFileException : Exception
+{
+    internal SyncFileException(int status, SyncErrorBody? body, string? message = null)
+        : base(message ?? body?.Message ?? body?.Error ?? $"Upload failed ({status})")
+    {
+        Status = status;
+        Body = body;
+    }
+
+    internal int Status { get; }
+    internal string? Code => Body?.Error;
+    internal SyncErrorBody? Body { get; }
+}
+
+/// <summary>A SOP's files could not be synced; the message is safe to show the user.</summary>
+internal sealed class SopFileSyncException : Exception
+{
+    internal SopFileSyncException(SopFileSyncReason reason, string message)
+        : base(message)
+    {
+        Reason = reason;
+    }
+
+    internal SopFileSyncReason Reason { get; }
+}

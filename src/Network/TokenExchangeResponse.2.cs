@@ -10,7 +10,7 @@ namespace MelbeNor.Network
         [property: JsonPropertyName("user_id")] int UserId,
         [property: JsonPropertyName("user_name")] string UserName,
         [property: JsonPropertyName("employee_id")] int? EmployeeId,
-        [property: JsonPropertyName("employee_name")] string? EmployeeName,
+        [property: JsonPropertyName("employee_name")] [property: JsonConverter(typeof(MelbeNor.Drawings.LooseStringConverter))] string? EmployeeName,
         [property: JsonPropertyName("db")] string? Db
     );
 }

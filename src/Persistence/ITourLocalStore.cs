@@ -41,7 +41,7 @@ internal interface ITourLocalStore
     Task<List<TourLocalMetadata>> ListAllAsync();
 
     /// <summary>Load one tour's metadata.</summary>
-    Task<TourLocalMetadata> LoadMetadataAsync(string id);
+    Task<TourLocalMetadata?> LoadMetadataAsync(string id);
 
     /// <summary>Persist an updated metadata record (status / Odoo id changes).</summary>
     Task UpdateMetadataAsync(string id, TourLocalMetadata metadata);
@@ -53,13 +53,13 @@ internal interface ITourLocalStore
     Task SaveAnnotatedAsync(string tourId, string shotId, byte[] pngBytes);
 
     /// <summary>Load an annotated shot (or null if not yet annotated).</summary>
-    Task<byte[]> LoadAnnotatedAsync(string tourId, string shotId);
+    Task<byte[]?> LoadAnnotatedAsync(string tourId, string shotId);
 
     /// <summary>Save annotation state JSON (single source-of-truth for "final" version).</summary>
     Task SaveAnnotationStateAsync(string tourId, string shotId, string stateJson);
 
     /// <summary>Load annotation state JSON (null if none).</summary>
-    Task<string> LoadAnnotationStateAsync(string tourId, string shotId);
+    Task<string?> LoadAnnotationStateAsync(string tourId, string shotId);
 
     /// <summary>
     /// A-S2.2 (2026-05-27): save a composited (highlights + annotations)
@@ -90,7 +90,7 @@ internal interface ITourLocalStore
     /// <remarks>
     /// Commit 23: surfaced as "Import from .foxtour..." in Workflows tab.
     /// </remarks>
-    Task<TourLocalMetadata> ImportFoxTourAsync(string foxtourPath);
+    Task<TourLocalMetadata?> ImportFoxTourAsync(string foxtourPath);
 
     /// <summary>Mark a tour as successfully uploaded.</summary>
     Task MarkUploadedAsync(string id, int odooTourId);
@@ -110,7 +110,7 @@ internal interface ITourLocalStore
     /// Commit 8 — used by the editor to pin shot thumbnails to disk before
     /// <see cref="SopCaptureManager.ClearTempSession"/> wipes the session.
     /// </summary>
-    string GetShotImagePath(string tourId, string shotId);
+    string? GetShotImagePath(string tourId, string shotId);
 
     /// <summary>
     /// Read the active image bytes for a shot (annotated when present,
@@ -119,7 +119,7 @@ internal interface ITourLocalStore
     /// callers re-encode via BitmapToByteArray which is fast enough for
     /// per-shot bitmaps.
     /// </summary>
-    byte[] GetShotThumbnailBytes(string tourId, string shotId);
+    byte[]? GetShotThumbnailBytes(string tourId, string shotId);
 
     /// <summary>
     /// Commit 8 pulse: ensure Tours/&lt;tourId&gt;/annotated/ has a working

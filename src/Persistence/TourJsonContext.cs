@@ -2,7 +2,8 @@ using System.Text.Json.Serialization;
 
 namespace MelbeNor.Persistence;
 
-[JsonSourceGenerationOptions(WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSourceGenerationOptions(WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 [JsonSerializable(typeof(TourLocalMetadata))]
 [JsonSerializable(typeof(TourExportPayload))]
 [JsonSerializable(typeof(TourShot))]

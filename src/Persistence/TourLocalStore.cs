@@ -120,7 +120,7 @@ internal sealed class TourLocalStore : ITourLocalStore
     /// per screenshot shot): register the shape and copy the originals under
     /// the shot-keyed layout.
     /// </summary>
-    public async Task<TourLocalMetadata> CreateFromPushDirAsync(string pushDir)
+    public async Task<TourLocalMetadata> CreateFromPushDirAsync(string pushDir, bool personalDataCheckPending = false)
     {
         var metaPath = Path.Combine(pushDir, "metadata.json");
         if (!File.Exists(metaPath))
@@ -168,6 +168,7 @@ internal sealed class TourLocalStore : ITourLocalStore
                     Label = ($"{ShotLabel(ps.StepUrl, ps.Content)}" is { Length: > 0 } l)
                         ? l : $"Screenshot {shotCounter}",
                     HasOriginal = hasOriginal,
+                    PersonalDataCheckPending = personalDataCheckPending && hasOriginal,
                 });
                 seen[ps.ShotId] = shots.Count - 1;
             }

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
-using MelbeNor.UI.Annotation.Tools;
-using MelbeNor.UI.Common;
 
 namespace MelbeNor.UI.Annotation;
 

@@ -3,9 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using Windows.ApplicationModel.DataTransfer;
 using MelbeNor.Network;
-using MelbeNor.Services;
 using WinRT;
-using MelbeNor.UI.Utilities;
 
 namespace MelbeNor.UI.Overlays;
 

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 namespace MelbeNor.UI.Record;
 
 /// <summary>View-model for the recordings gallery: gallery query, totals, and tile actions.</summary>
-internal sealed class RecordViewModel : ObservableObject
+internal sealed partial class RecordViewModel : ObservableObject
 {
     private readonly RecordingStore _store;
     private readonly ILogger<RecordViewModel> _logger;

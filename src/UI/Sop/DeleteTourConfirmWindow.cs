@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using MelbeNor.Tick;
 
 namespace MelbeNor.UI.Sop;
 
@@ -84,8 +83,8 @@ internal sealed class DeleteTourConfirmWindow : Window
         {
             Confirmed = true;
             // With no checkbox (option not offered) the null-conditional yields null, so Scope
-            // falls back to Local; only an explicitly checked box widens it to LocalAndCaldafen.
-            Scope = _alsoDeleteCheck?.IsChecked == true ? TourDeleteScope.LocalAndCaldafen : TourDeleteScope.Local;
+            // falls back to Local; only an explicitly checked box widens it to Both.
+            Scope = _alsoDeleteCheck?.IsChecked == true ? TourDeleteScope.Both : TourDeleteScope.Local;
             DialogResult = true;
         };
 

@@ -408,7 +408,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
             var json = await _store.LoadAnnotationStateAsync(_loadedMeta.Id, shotId);
             if (json is not null)
             {
-                var snap = Annotation.SelvafenSerializer.DeserializeFromJson(json);
+                var snap = MelbeNor.Annotation.SelvafenSerializer.DeserializeFromJson(json);
                 if (snap is not null) doc.LoadFromSnapshot(snap);
             }
         }
@@ -493,7 +493,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
                     await _store.SaveReportImageAsync(_loadedMeta.Id, shotId, reportPng);
             }
         }
-        var json = Annotation.SelvafenSerializer.SerializeToJson(doc);
+        var json = MelbeNor.Annotation.SelvafenSerializer.SerializeToJson(doc);
         await _store.SaveAnnotationStateAsync(_loadedMeta.Id, shotId, json);
     }
 
