@@ -153,7 +153,7 @@ internal sealed partial class DrawingsViewModel(
         IsPinned = _manifest?.Pinned ?? false;
         try
         {
-            var set = await api.GetCurrentSetAsync(project.Id, pin: true);
+            var set = await api.GetCurrentSetAsync(project.Id, useCache: true);
             if (project != SelectedProject) return;     // selection moved on while this was in flight
             _sheets = set.Sheets;
             _isLive = true;
@@ -319,7 +319,7 @@ internal sealed partial class DrawingsViewModel(
             {
                 var changes = await api.GetDrawingChangesAsync(m.ProjectId, m.GeneratedAt);
                 if (changes.IsEmpty) continue;      // nothing the folder doesn't already reflect
-                var set = await api.GetCurrentSetAsync(m.ProjectId, pin: false);
+                var set = await api.GetCurrentSetAsync(m.ProjectId, useCache: false);
                 await Task.Run(() => _store.SyncAsync(
                     m.ProjectId, m.ProjectName, set, cap,
                     (sheet, dest, ct) => api.DownloadSheetAsync(sheet, dest, ct)));
