@@ -81,6 +81,30 @@ internal sealed class AIDescriptionService
         return value;
     }
 
+    /// <summary>
+    /// The database's caption for a screenshot, or null when captions are off, not offered, or
+    /// not back within <see cref="TimeLimit"/>.
+    /// </summary>
+    internal async Task<string?> DescribeAsync(byte[] png, CancellationToken ct = default)
+    {
+        if (!IsEnabled || !await IsAvailableAsync(ct)) return null;
+
+        var decoder = BitmapDecoder.Create(new MemoryStream(png), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+        var b64 = Convert.ToBase64String(EncodeForCaption(decoder.Frames[0]));
+
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        limit.CancelAfter(TimeLimit);
+        try
+        {
+            return (await _api.GetCaptionAsync(b64, limit.Token)).Caption;
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            _logger.LogInformation("No caption within {Seconds} s", TimeLimit.TotalSeconds);
+            return null;
+        }
+    }
+
     private void Remember(bool value)
     {
         _available = value;

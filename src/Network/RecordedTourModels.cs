@@ -40,6 +40,9 @@ internal sealed class RecordedTourStep
     [JsonPropertyName("screenshot_b64")] public string? ScreenshotB64 { get; set; }
     [JsonPropertyName("report_image_b64")] public string? ReportImageB64 { get; set; }
     [JsonPropertyName("screenshot_attachment_id")] public int? ScreenshotAttachmentId { get; set; }
+    /// <summary>The staged file the server already holds, sent instead of the base64 body.</summary>
+    [JsonPropertyName("screenshot_sha256")] public string? ScreenshotSha256 { get; set; }
+    [JsonPropertyName("report_image_sha256")] public string? ReportImageSha256 { get; set; }
 }
 
 /// <summary>The server's answer to a create or update; Active is false while the tour awaits review.</summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace MelbeNor.Network;
@@ -18,3 +19,30 @@ internal sealed record SyncErrorBody(
     [property: JsonPropertyName("max_bytes")] long? MaxBytes = null,
     [property: JsonPropertyName("retry_after_s")] int? RetryAfterSeconds = null,
     [property: JsonPropertyName("missing")] List<string>? Missing = null);
+
+/// <summary>Reads the error bodies of a save that refers to files by fingerprint.</summary>
+internal static class SyncErrorBodies
+{
+    /// <summary>The error a save answers when it refers to a file the server has not got.</summary>
+    internal const string FileMissingCode = "file_missing";
+
+    /// <summary>
+    /// The fingerprints a refused save names as missing, or null when the answer is not about
+    /// missing files.
+    /// </summary>
+    internal static IReadOnlyList<string>? FileMissing(int? status, string? body)
+    {
+        if (status is not (>= 400 and < 500) || string.IsNullOrWhiteSpace(body)) return null;
+        SyncErrorBody? parsed;
+        try
+        {
+            parsed = JsonSerializer.Deserialize(body, OdooJsonContext.Default.SyncErrorBody);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+        if (parsed is null) return null;
+        return parsed.Error == FileMissingCode || parsed.Missing is { Count: > 0 } ? parsed.Missing ?? [] : null;
+    }
+}

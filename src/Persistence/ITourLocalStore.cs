@@ -102,7 +102,7 @@ internal interface ITourLocalStore
     Task<List<TourLocalMetadata>> GetPendingUploadsAsync();
 
     /// <summary>Build the /jsonrpc/sop/create_tour request from local storage for a retry.</summary>
-    Task<RecordedTourCreateRequest> BuildCreateRequestAsync(string tourId, bool forCreate = false);
+    Task<RecordedTourCreateRequest> BuildCreateRequestAsync(string tourId, bool isCreate = false);
 
     /// <summary>
     /// Path on disk to the active (annotated-fallback-original) image for this

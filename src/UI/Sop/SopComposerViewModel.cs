@@ -26,6 +26,8 @@ internal sealed partial class SopComposerViewModel : ObservableObject
     private readonly IOdooApiClient _api;
     private readonly CaptureEngine _captureEngine;
     private readonly ILogger<SopComposerViewModel> _logger;
+    private readonly SopFileSync? _files;
+    private readonly SopPersonalDataRedactor? _redactor;
     public event Action? CloseRequested;
 
     /// <summary>
@@ -34,12 +36,15 @@ internal sealed partial class SopComposerViewModel : ObservableObject
     /// </summary>
     public event Action<int, string>? TourSavedToOdoo;
 
-    internal SopComposerViewModel(ITourLocalStore store, IOdooApiClient api, CaptureEngine captureEngine, ILogger<SopComposerViewModel> logger)
+    internal SopComposerViewModel(ITourLocalStore store, IOdooApiClient api, CaptureEngine captureEngine, ILogger<SopComposerViewModel> logger,
+        SopFileSync? files = null, SopPersonalDataRedactor? redactor = null)
     {
         this._store = store;
         this._api = api;
         this._captureEngine = captureEngine;
         this._logger = logger;
+        this._files = files;
+        this._redactor = redactor;
     }
 
     [ObservableProperty]
@@ -876,7 +881,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         try
         {
             var (result, _) = await TourPushService.PushAsync(
-                _api, _store, _loadedMeta.Id, _loadedMeta.OdooTourId, false);
+                _api, _store, _loadedMeta.Id, _loadedMeta.OdooTourId, false, files: _files);
             // The tour is marked uploaded and metadata is reloaded so that OdooTourId and
             // NeedsSync reflect the store. A later push passes the existing remote id instead of
             // creating a new tour.

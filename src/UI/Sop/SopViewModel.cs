@@ -18,6 +18,7 @@ internal sealed partial class SopViewModel : ObservableObject
     private readonly SyncEngine _syncEngine;
     private readonly ISettingsStore _settings;
     private readonly ILogger<SopViewModel> _logger;
+    private readonly MelbeNor.Annotation.SopPersonalDataRedactor? _redactor;
 
     [ObservableProperty]
     private ObservableCollection<SopCardVm> _sops = new();
@@ -110,13 +111,15 @@ internal sealed partial class SopViewModel : ObservableObject
     // ── Constructor ──────────────────────────────────────────────────────────
 
     internal SopViewModel(ITourLocalStore store, IOdooApiClient api,
-        SyncEngine syncEngine, ISettingsStore settings, ILogger<SopViewModel> logger)
+        SyncEngine syncEngine, ISettingsStore settings, ILogger<SopViewModel> logger,
+        MelbeNor.Annotation.SopPersonalDataRedactor? redactor = null)
     {
         _store = store;
         _api = api;
         _syncEngine = syncEngine;
         _settings = settings;
         _logger = logger;
+        _redactor = redactor;
         // Both loads are fire-and-forget; each catches its own exceptions and logs them, so
         // failures never surface from the constructor.
         _ = RefreshAsync();

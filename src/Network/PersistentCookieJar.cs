@@ -1,0 +1,47 @@
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging;
+
+namespace MelbeNor.Network;
+
+/// <summary>
+/// The Odoo session cookies kept on this PC (%LOCALAPPDATA%\MelbeNor\cookies.json, a list of
+/// {name, value, domain, path}), for the bus socket that signs in the way the web client does.
+/// </summary>
+internal sealed class PersistentCookieJar
+{
+    private readonly ILogger _logger;
+    private readonly string _path;
+
+    public PersistentCookieJar(ILogger logger)
+        : this(logger, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelbeNor", "cookies.json"))
+    {
+    }
+
+    internal PersistentCookieJar(ILogger logger, string path)
+    {
+        _logger = logger;
+        _path = path;
+    }
+
+    /// <summary>The saved cookies; an empty jar when there are none or the file cannot be read.</summary>
+    public CookieContainer Load()
+    {
+        var jar = new CookieContainer();
+        if (!File.Exists(_path)) return jar;
+        try
+        {
+            foreach (var node in JsonNode.Parse(File.ReadAllText(_path)) as JsonArray ?? [])
+            {
+                if ((string?)node?["name"] is not { } name || (string?)node["domain"] is not { } domain) continue;
+                jar.Add(new Cookie(name, (string?)node["value"] ?? "", (string?)node["path"] ?? "/", domain));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or CookieException or InvalidOperationException)
+        {
+            _logger.LogInformation("Saved cookies could not be read: {Message}", ex.Message);
+        }
+        return jar;
+    }
+}
