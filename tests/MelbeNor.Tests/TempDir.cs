@@ -14,3 +14,10 @@ internal sealed class TempDir : IDisposable
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
     }
 }
+
+/// <summary>Tests that set process-wide environment variables (the stores' folder seams) run one at a time.</summary>
+[CollectionDefinition(Name)]
+public sealed class ProcessEnvironment
+{
+    public const string Name = "process environment";
+}

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MelbeNor.Tests.Persistence;
 
+[Collection(ProcessEnvironment.Name)]
 public sealed class TourLocalStoreTests : IDisposable
 {
     private readonly TempDir _dir = new();
