@@ -510,8 +510,15 @@ internal sealed class GuiNmBridge : IDisposable
     private static void AllowGuiToTakeForeground(NamedPipeClientStream client)
     {
         // User-initiated hand-off: let the GUI process take the foreground.
-        if (GetNamedPipeServerProcessId(client.SafePipeHandle, out var serverPid))
-            AllowSetForegroundWindow(serverPid);
+        try
+        {
+            if (GetNamedPipeServerProcessId(client.SafePipeHandle, out var serverPid))
+                AllowSetForegroundWindow(serverPid);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No window manager to ask (not Windows); the frame is still sent.
+        }
     }
 
     // ------------------------------------------------------------------

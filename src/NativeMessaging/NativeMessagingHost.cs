@@ -106,9 +106,15 @@ internal sealed class NativeMessagingHost
     {
         _logger.LogInformation("Native messaging host started");
 
-        _hostCt = ct;
         using var stdin = Console.OpenStandardInput();
         using var stdout = Console.OpenStandardOutput();
+        await RunAsync(stdin, stdout, ct);
+    }
+
+    /// <summary>The same, on the streams given: the browser's stdin and stdout, or a test's.</summary>
+    internal async Task RunAsync(Stream stdin, Stream stdout, CancellationToken ct)
+    {
+        _hostCt = ct;
         _stdout = stdout;
 
         // Relay GUI → extension commands through NM stdout to extension
@@ -409,7 +415,7 @@ internal sealed class NativeMessagingHost
                 // The GUI is told to stop only when there is no in-process TourRecorder.
                 if (TourRecorder is null && Bridge != null)
                     await Bridge.SendStopTourRecordingAsync();
-                await respond($"{{\"type\":\"tour_recording_stopped\",\"session_id\":\"{stopSessionId}\"}}");
+                await respond($"{{\"type\":\"tour_recording_stopped\",\"session_id\":{NmJsonHelpers.Q(stopSessionId)}}}");
                 break;
             }
 
@@ -419,7 +425,7 @@ internal sealed class NativeMessagingHost
                 TourRecorder?.CancelSession();
                 if (TourRecorder is null && Bridge != null)
                     await Bridge.SendCancelTourRecordingAsync();
-                await respond($"{{\"type\":\"tour_recording_cancelled\",\"session_id\":\"{cancelSessionId}\"}}");
+                await respond($"{{\"type\":\"tour_recording_cancelled\",\"session_id\":{NmJsonHelpers.Q(cancelSessionId)}}}");
                 break;
             }
 
@@ -536,7 +542,7 @@ internal sealed class NativeMessagingHost
             try
             {
                 var errEsc = NmJsonHelpers.Q(ex.Message);
-                await RespondAsync($"{{\"type\":\"error\",\"request_type\":\"{type}\",\"error\":{errEsc}}}", ct);
+                await RespondAsync($"{{\"type\":\"error\",\"request_type\":{NmJsonHelpers.Q(type)},\"error\":{errEsc}}}", ct);
             }
             catch (Exception innerEx) { _logger.LogError(innerEx, "Also failed to write error response"); }
         }
@@ -643,7 +649,7 @@ internal sealed class NativeMessagingHost
             TourRecorder.StartSession(sessionId, odooTabUrl, async step =>
             {
                 var stepJson = JsonSerializer.Serialize(step, NmJsonContext.Default.NativeTourStep);
-                await RespondAsync($"{{\"type\":\"tour_step_captured\",\"session_id\":\"{sessionId}\",\"step\":{stepJson}}}", ct);
+                await RespondAsync($"{{\"type\":\"tour_step_captured\",\"session_id\":{NmJsonHelpers.Q(sessionId)},\"step\":{stepJson}}}", ct);
             });
         }
         else if (Bridge != null)
@@ -651,7 +657,7 @@ internal sealed class NativeMessagingHost
             await Bridge.SendStartTourRecordingAsync(sessionId, odooTabUrl);
         }
 
-        await respond("{\"type\":\"tour_recording_started\",\"session_id\":\"" + sessionId + "\"}");
+        await respond("{\"type\":\"tour_recording_started\",\"session_id\":" + NmJsonHelpers.Q(sessionId) + "}");
     }
 
     /// <summary>

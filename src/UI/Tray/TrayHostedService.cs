@@ -637,6 +637,16 @@ internal sealed class TrayHostedService : IHostedService, IDisposable
             }
         });
 
+        // A key the browser host saw refused signs the tray out as its own refusals do.
+        _bridge.OnAuthRejected(() => Application.Current?.Dispatcher.Invoke(_auth.HandleAuthRejected));
+
+        // A connect link, from the extension or a second instance: sign in to that server.
+        _bridge.OnConnect(link =>
+        {
+            if (ConnectLink.ServerFrom(link) is { } server)
+                Application.Current?.Dispatcher.Invoke(() => _authService.BeginLogin(server));
+        });
+
         _bridge.OnOpenWindow(section =>
         {
             // Settings is gated — a signed-out user can't reach it via the
