@@ -6,7 +6,7 @@ namespace MelbeNor.Capture;
 internal interface IScreenCaptureManager
 {
     /// <summary>Captures the primary screen and returns JPEG bytes.</summary>
-    Task<byte[]> CaptureJpegAsync(int quality, CancellationToken ct = default);
+    Task<byte[]?> CaptureJpegAsync(int quality, CancellationToken ct = default);
 
     /// <summary>Captures the primary screen and returns PNG bytes.</summary>
     Task<byte[]> CapturePngAsync(CancellationToken ct = default);
