@@ -45,39 +45,31 @@ public sealed class TimeTrackingTests(StandIn server) : IClassFixture<StandIn>
         Assert.False(state.IsTracking);
     }
 
-    private sealed class Screen : IScreenCaptureManager
-    {
-        public Task<byte[]?> CaptureJpegAsync(int quality, CancellationToken ct = default) => Task.FromResult<byte[]?>([0xFF, 0xD8, (byte)quality]);
-        public Task<byte[]> CapturePngAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public void StartPeriodicCapture(Func<byte[], Task> onCapture) { }
-        public void StopPeriodicCapture() { }
-    }
-
     [Fact]
     public async Task While_the_timer_runs_app_switches_and_screenshots_fill_the_pending_queue()
     {
         using var dir = new TempDir();
         var pending = new PendingDataStore(dir.Path);
-        var settings = new SettingsStore(dir["settings.json"]) { ScreenshotQuality = 55 };
+        var settings = new SettingsStore(dir["settings.json"]);
         var state = new TrackingState();
         var apps = new ForegroundAppTracker(pending, state, settings, NullLogger<ForegroundAppTracker>.Instance);
-        var capture = new ScheduledCaptureService(new Screen(), pending, state, settings, null!, apps, NullLogger<ScheduledCaptureService>.Instance);
+        var capture = new ScheduledCaptureService(null!, pending, state, settings, null!, apps, NullLogger<ScheduledCaptureService>.Instance);
         var switched = new List<AppEntry>();
         apps.AppSwitched += (_, e) => switched.Add(e);
         var t0 = DateTimeOffset.Parse("2026-12-15T08:00:00Z");
 
         apps.Observe(("Excel", "Budget", "excel"), t0);
         apps.Observe(("Word", "Memo", "winword"), t0.AddSeconds(30));
-        await capture.CaptureOnceAsync(default);
+        await capture.QueueAsync([0xFF, 0xD8, 1]);
         Assert.Empty(await pending.DrainActivitiesAsync());
         Assert.Empty(await pending.DrainScreenshotsAsync());
 
         state.StartTracking(77, null, null, "", "");
         apps.Observe(("Word", "Memo", "winword"), t0.AddSeconds(40));
         apps.Observe(("Excel", "Budget", "excel"), t0.AddSeconds(90));
-        await capture.CaptureOnceAsync(default);
+        await capture.QueueAsync([0xFF, 0xD8, 55]);
         state.Pause();
-        await capture.CaptureOnceAsync(default);
+        await capture.QueueAsync([0xFF, 0xD8, 2]);
         await Task.Delay(100);
 
         Assert.Equal(["Excel", "Word"], switched.Select(s => s.AppName));

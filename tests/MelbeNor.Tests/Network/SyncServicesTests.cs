@@ -106,7 +106,7 @@ public sealed class SyncServicesTests(StandIn server) : IClassFixture<StandIn>
 
         await engine.StartAsync(default);
         JsonNode? sent = null;
-        for (var i = 0; i < 50 && (sent?["activity"]?.AsArray().Count ?? 0) == 0; i++)
+        for (var i = 0; i < 50 && ((sent?["activity"]?.AsArray().Count ?? 0) == 0 || (int?)sent?["screenshots"] == 0); i++)
         {
             await Task.Delay(100);
             sent = JsonNode.Parse((await api.ProxyAsync("/api/v1/activity", "GET", null)).BodyJson);
