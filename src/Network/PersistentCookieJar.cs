@@ -15,14 +15,9 @@ internal sealed class PersistentCookieJar
     private readonly string _path;
 
     public PersistentCookieJar(ILogger logger)
-        : this(logger, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelbeNor", "cookies.json"))
-    {
-    }
-
-    internal PersistentCookieJar(ILogger logger, string path)
     {
         _logger = logger;
-        _path = path;
+        _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelbeNor", "cookies.json");
     }
 
     /// <summary>The saved cookies; an empty jar when there are none or the file cannot be read.</summary>

@@ -16,15 +16,9 @@ internal sealed class CredentialStore : ICredentialStore
     private const string AnthropicKeyName = "anthropic_api_key";
 
     private readonly object _gate = new();
-    private readonly string _path;
 
-    public CredentialStore()
-        : this(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelbeNor", "credentials.dat"))
-    {
-    }
-
-    internal CredentialStore(string path) => _path = path;
+    private readonly string _path = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelbeNor", "credentials.dat");
 
     public string? GetApiKey() => Get(ApiKeyName);
 
