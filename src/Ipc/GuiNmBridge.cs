@@ -534,7 +534,8 @@ internal sealed class GuiNmBridge : IDisposable
                 // MaxAllowedServerInstances, so several clients and long-lived event sinks can be
                 // connected at the same time.
                 var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-                await server.WaitForConnectionAsync(ct);
+                try { await server.WaitForConnectionAsync(ct); }
+                catch { server.Dispose(); throw; }   // a listener stopped while waiting must not keep the pipe
                 // The client is handled off the loop so the next server instance is listening
                 // straight away. The stream's ownership passes to HandleClientAsync.
                 _ = Task.Run(() => HandleClientAsync(server, ct), ct);
