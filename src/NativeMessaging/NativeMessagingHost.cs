@@ -72,7 +72,7 @@ internal sealed class NativeMessagingHost
     /// through EmitBusEventAsync.
     /// </summary>
     private OdooBusClient Bus => _bus ??= new OdooBusClient(
-        _settings, _logger, EmitBusEventAsync);
+        _settings, _api, _logger, EmitBusEventAsync);
 
     public NativeMessagingHost(
         IScreenCaptureManager capture,

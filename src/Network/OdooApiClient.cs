@@ -189,7 +189,8 @@ internal sealed partial class OdooApiClient : IOdooApiClient
 
     /// <summary>
     /// Reads the set page by page. With <paramref name="useCache"/>, a set whose first page shows
-    /// the same generation and total as the copy kept on this PC is answered from that copy.
+    /// the same generation and total as the copy kept on this PC is answered from that copy, and
+    /// so is any open while the server cannot be reached.
     /// </summary>
     public async Task<CurrentSetResponse> GetCurrentSetAsync(int projectId, bool useCache = true, CancellationToken ct = default)
     {
@@ -198,8 +199,17 @@ internal sealed partial class OdooApiClient : IOdooApiClient
         int? offset = 0;
         while (offset is { } next)
         {
-            pages.Add(await GetAsync($"/api/v1/drawings/current_set?project_id={projectId}&offset={next}&limit={CurrentSetPaging.PageSize}",
-                Json.CurrentSetResponse, ct));
+            try
+            {
+                pages.Add(await GetAsync($"/api/v1/drawings/current_set?project_id={projectId}&offset={next}&limit={CurrentSetPaging.PageSize}",
+                    Json.CurrentSetResponse, ct));
+            }
+            catch (Exception ex) when (useCache && (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
+                                       && ReadCachedSet(cachePath) is { } saved)
+            {
+                _logger.LogInformation("Drawing set {Project} opened from the copy on this PC: {Message}", projectId, ex.Message);
+                return saved;
+            }
             if (pages.Count == 1 && useCache && ReadCachedSet(cachePath) is { } cached
                 && cached.GeneratedAt == pages[0].GeneratedAt && cached.Total == pages[0].Total)
                 return cached;

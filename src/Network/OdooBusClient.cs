@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -22,7 +23,9 @@ namespace MelbeNor.Network;
 ///
 /// Protocol:
 /// - GET /websocket with the session cookie (+ an Origin header - same host as
-///   the cookies) - Odoo's native bus endpoint. No SockJS: modern Odoo sends
+///   the cookies) - Odoo's native bus endpoint. With no session for the server,
+///   or a refused handshake, a one-time web-session link taken with the API key
+///   signs in and its cookies are kept in the jar. No SockJS: modern Odoo sends
 ///   and expects RAW JSON frames.
 /// - First client frame is the subscribe action:
 ///   {"event_name":"subscribe","data":{"channels":[],"last":<id>}}
@@ -35,6 +38,7 @@ namespace MelbeNor.Network;
 internal sealed class OdooBusClient : IDisposable
 {
     private readonly ISettingsStore _settings;
+    private readonly IOdooApiClient _api;
     private readonly ILogger _logger;
     /// <summary>
     /// Every event goes through this callback and is awaited, so a slow handler holds up the loop
@@ -64,9 +68,10 @@ internal sealed class OdooBusClient : IDisposable
     /// </summary>
     private int _reconnectAttempts;
 
-    public OdooBusClient(ISettingsStore settings, ILogger logger, Func<OdooBusEvent, Task> emit)
+    public OdooBusClient(ISettingsStore settings, IOdooApiClient api, ILogger logger, Func<OdooBusEvent, Task> emit)
     {
         _settings = settings;
+        _api = api;
         _logger = logger;
         _emit = emit;
     }
@@ -216,10 +221,15 @@ internal sealed class OdooBusClient : IDisposable
                 if (httpOrigin is not null)
                 {
                     ws.Options.SetRequestHeader("Origin", httpOrigin);
-                    // Diagnostic: log which cookies the socket will present
-                    // for that origin.
                     if (Uri.TryCreate(httpOrigin, UriKind.Absolute, out var jarHost))
                     {
+                        // No Odoo session for this server yet: sign in before connecting.
+                        if (jar.GetCookies(jarHost)["session_id"] is null)
+                        {
+                            await SignInAsync(jar, ct);
+                        }
+                        // Diagnostic: log which cookies the socket will present
+                        // for that origin.
                         var names = jar.GetCookies(jarHost);
                         _logger.LogInformation(
                             "bus: {Count} cookie(s) for origin [{Names}], Origin={Origin}",
@@ -230,9 +240,19 @@ internal sealed class OdooBusClient : IDisposable
                 }
                 // keepalive is what makes the connection immune to silence.
                 ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);
+                ws.Options.CollectHttpResponseDetails = true;
 
                 _logger.LogInformation("bus: connecting to {Url}", wsUrl);
-                await ws.ConnectAsync(wsUrl, ct);
+                try
+                {
+                    await ws.ConnectAsync(wsUrl, ct);
+                }
+                catch (WebSocketException) when (ws.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                {
+                    // The saved session is gone: a new one is saved for the next attempt.
+                    await SignInAsync(jar, ct);
+                    throw;
+                }
 
                 // Published only after the connect succeeds, so SendSubscribeFrameAsync never
                 // writes to a socket still connecting.
@@ -343,6 +363,19 @@ internal sealed class OdooBusClient : IDisposable
             var body = Encoding.UTF8.GetString(frame.GetBuffer(), 0, (int)frame.Length);
             await HandleNotificationsAsync(body);
         }
+    }
+
+    /// <summary>
+    /// Opens a one-time web-session link, taken with the API key, as a browser would, and keeps
+    /// the session cookie it sets in the jar on this PC.
+    /// </summary>
+    private async Task SignInAsync(CookieContainer jar, CancellationToken ct)
+    {
+        var link = await _api.CreateWebSessionAsync("/odoo", ct);
+        using var http = new HttpClient(new HttpClientHandler { CookieContainer = jar, AllowAutoRedirect = false });
+        using var answer = await http.GetAsync(link, ct);
+        new PersistentCookieJar(_logger).Save(jar);
+        _logger.LogInformation("bus: signed in with a web session");
     }
 
     private void Teardown()

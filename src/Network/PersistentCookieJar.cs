@@ -39,4 +39,14 @@ internal sealed class PersistentCookieJar
         }
         return jar;
     }
+
+    /// <summary>Keeps the jar's cookies in the file, where the next <see cref="Load"/> finds them.</summary>
+    public void Save(CookieContainer jar)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        File.WriteAllText(_path, new JsonArray(jar.GetAllCookies().Where(c => !c.Expired).Select(c => (JsonNode)new JsonObject
+        {
+            ["name"] = c.Name, ["value"] = c.Value, ["domain"] = c.Domain, ["path"] = c.Path,
+        }).ToArray()).ToJsonString());
+    }
 }

@@ -64,7 +64,7 @@ internal sealed class SopFileSync
         }
         catch (Exception ex) when (fileMissingOf(ex) is { } missing)
         {
-            _logger?.LogInformation("Server lacks {Count} file(s) of tour {Id}; sending them again", missing.Count);
+            _logger?.LogInformation("Server lacks {Count} file(s) of tour {Id}; sending them again", missing.Count, localId);
             var again = missing.Count > 0 ? missing : shas;
             _uploader.MarkMissing(again);
             await UploadAsync(again, localId, ct);

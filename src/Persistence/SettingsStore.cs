@@ -7,7 +7,8 @@ namespace MelbeNor.Persistence;
 /// <summary>
 /// The user's settings: one flat JSON object per user, %LOCALAPPDATA%\MelbeNor\settings.json,
 /// written whole through a temporary file on every change. The browser's host process reads the
-/// same file, so a read first picks up a file that another process has rewritten.
+/// same file, so a read first picks up a file that another process has rewritten, and a change
+/// is made to the file as it stands.
 /// </summary>
 internal sealed class SettingsStore : ISettingsStore
 {
@@ -152,6 +153,7 @@ internal sealed class SettingsStore : ISettingsStore
     {
         lock (_gate)
         {
+            Reload();
             if (value is null) _values.Remove(key);
             else _values[key] = value;
             Write();

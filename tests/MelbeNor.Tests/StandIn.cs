@@ -32,6 +32,9 @@ public sealed class StandIn : IAsyncLifetime
         await _app.StartAsync();
     }
 
+    /// <summary>Takes the server off the network, as when the connection is lost; the files stay.</summary>
+    public Task StopAsync() => _app!.StopAsync();
+
     public async Task DisposeAsync()
     {
         if (_app is not null) await _app.DisposeAsync();

@@ -155,14 +155,8 @@ public sealed class NativeMessagingHostTests(StandIn server) : IClassFixture<Sta
     public async Task A_watched_channel_message_on_the_bus_reaches_the_browser_as_a_chat_event()
     {
         var connection = await server.SignInAsync();
-        // The bus signs in with the browser session that a web-session link opens, kept on this PC.
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var enter = await browser.GetAsync(await connection.Api.CreateWebSessionAsync("/odoo/discuss"));
-        var cookie = enter.Headers.GetValues("Set-Cookie").Single().Split(';')[0].Split('=');
+        // No cookies on this PC yet: the bus opens its own web session with the key and keeps it.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", server.Data.Path);
-        Directory.CreateDirectory(server.Data["MelbeNor"]);
-        File.WriteAllText(Path.Combine(server.Data["MelbeNor"], "cookies.json"),
-            new JsonArray(new JsonObject { ["name"] = cookie[0], ["value"] = cookie[1], ["domain"] = "127.0.0.1", ["path"] = "/" }).ToJsonString());
 
         var output = new MemoryStream();
         await Host(connection, bridge: false).RunAsync(new MemoryStream(Frame("""{"type":"chat_subscribe","channel_id":5}""")), output, default);
@@ -173,6 +167,7 @@ public sealed class NativeMessagingHostTests(StandIn server) : IClassFixture<Sta
 
         var chat = Assert.Single(Frames(output), f => (string?)f["type"] == "chat_event");
         Assert.Equal(5, (int)chat["channel_id"]!);
+        Assert.NotNull(new PersistentCookieJar(NullLogger.Instance).Load().GetCookies(new Uri(server.Url))["session_id"]);
     }
 
     [Fact]

@@ -51,27 +51,6 @@ public sealed class OdooClientTests(StandIn server) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task The_drawing_set_is_read_in_pages_and_a_download_that_is_not_a_pdf_is_refused()
-    {
-        var (_, _, api) = await server.SignInAsync();
-        Assert.Equal("Tower A", Assert.Single(await api.GetDrawingProjectsAsync()).Name);
-
-        var set = await api.GetCurrentSetAsync(7, useCache: false);
-        Assert.Equal(232, set.Sheets.Select(s => s.SheetRevisionId).Distinct().Count());
-        Assert.Equal(set.Sheets, (await api.GetCurrentSetAsync(7)).Sheets);
-        Assert.True((await api.GetDrawingChangesAsync(7, set.GeneratedAt!)).IsEmpty);
-
-        var dest = server.Data["sheet.pdf"];
-        await api.DownloadSheetAsync(set.Sheets.First(s => s.DocumentNumber == "A-1"), dest);
-        Assert.True(SheetFingerprint.Matches(dest, set.Sheets.First(s => s.DocumentNumber == "A-1").Sha256));
-
-        var scan = set.Sheets.First(s => s.DocumentNumber == "E-1");
-        await Assert.ThrowsAsync<OdooException>(() => api.DownloadSheetAsync(scan, server.Data["scan.pdf"]));
-        Assert.False(File.Exists(server.Data["scan.pdf"]));
-        Assert.False(set.Sheets.First(s => s.DocumentNumber == "M-1").HasFile);
-    }
-
-    [Fact]
     public async Task Markups_push_and_pull_between_two_devices_and_a_stale_edit_meets_a_conflict()
     {
         var (settingsA, credentialsA, _) = await server.SignInAsync();
@@ -131,5 +110,35 @@ public sealed class OdooClientTests(StandIn server) : IClassFixture<StandIn>
     {
         public bool IsOnline { get; set; }
         public event Action<bool>? Changed { add { } remove { } }
+    }
+}
+
+/// <summary>The drawing set, against a server of its own that the test takes offline.</summary>
+[Collection(ProcessEnvironment.Name)]
+public sealed class DrawingSetTests(StandIn server) : IClassFixture<StandIn>
+{
+    [Fact]
+    public async Task The_drawing_set_is_read_in_pages_and_a_download_that_is_not_a_pdf_is_refused()
+    {
+        var (_, _, api) = await server.SignInAsync();
+        Assert.Equal("Tower A", Assert.Single(await api.GetDrawingProjectsAsync()).Name);
+
+        var set = await api.GetCurrentSetAsync(7, useCache: false);
+        Assert.Equal(232, set.Sheets.Select(s => s.SheetRevisionId).Distinct().Count());
+        Assert.Equal(set.Sheets, (await api.GetCurrentSetAsync(7)).Sheets);
+        Assert.True((await api.GetDrawingChangesAsync(7, set.GeneratedAt!)).IsEmpty);
+
+        var dest = server.Data["sheet.pdf"];
+        await api.DownloadSheetAsync(set.Sheets.First(s => s.DocumentNumber == "A-1"), dest);
+        Assert.True(SheetFingerprint.Matches(dest, set.Sheets.First(s => s.DocumentNumber == "A-1").Sha256));
+
+        var scan = set.Sheets.First(s => s.DocumentNumber == "E-1");
+        await Assert.ThrowsAsync<OdooException>(() => api.DownloadSheetAsync(scan, server.Data["scan.pdf"]));
+        Assert.False(File.Exists(server.Data["scan.pdf"]));
+        Assert.False(set.Sheets.First(s => s.DocumentNumber == "M-1").HasFile);
+
+        await server.StopAsync();
+        Assert.Equal(set.Sheets, (await api.GetCurrentSetAsync(7)).Sheets);
+        await Assert.ThrowsAsync<HttpRequestException>(() => api.GetCurrentSetAsync(7, useCache: false));
     }
 }

@@ -34,7 +34,7 @@ public class SettingsStoreTests
     }
 
     [Fact]
-    public void Setting_null_removes_a_key_and_another_process_write_is_read()
+    public void Setting_null_removes_a_key_and_another_process_write_is_read_and_kept()
     {
         using var dir = new TempDir();
         var mine = new SettingsStore(dir["settings.json"]);
@@ -46,6 +46,9 @@ public class SettingsStoreTests
         Thread.Sleep(20);
         new SettingsStore(dir["settings.json"]).Database = "prod";
         Assert.Equal("prod", mine.Database);
+        new SettingsStore(dir["settings.json"]).ConnectedUserName = "Ana";
+        mine.Set("general.menuBarIcon", false);
+        Assert.Equal("Ana", new SettingsStore(dir["settings.json"]).ConnectedUserName);
     }
 }
 
