@@ -92,7 +92,7 @@ internal sealed class AnnotationRenderer
     /// The mapping from design space [0,1000]x[0,625] to pixels with the image contained in the
     /// design space - scale = max(pw/1000, ph/625) pixels per design unit, image centered.
     /// </summary>
-    private static (double offsetX, double offsetY, double scale) ComputeUniformFit(int pw, int ph)
+    internal static (double offsetX, double offsetY, double scale) ComputeUniformFit(int pw, int ph)
     {
         // Element geometry maps as px = (designX - offsetX) * scale, and likewise for y.
         double scale = Math.Max(pw / 1000.0, ph / 625.0);
@@ -104,7 +104,7 @@ internal sealed class AnnotationRenderer
         return (offsetX, offsetY, scale);
     }
 
-    private static void DrawElement(DrawingContext dc, AnnotationElement el, double offsetX, double offsetY, double scale, double canvasW, double canvasH)
+    internal static void DrawElement(DrawingContext dc, AnnotationElement el, double offsetX, double offsetY, double scale, double canvasW, double canvasH)
     {
         // Local helpers map design x/y to pixel x/y. Every element case must go through them, or
         // it will drift from the base image on any aspect ratio other than 1000:625.
