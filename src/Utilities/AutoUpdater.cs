@@ -190,7 +190,9 @@ internal sealed class AutoUpdater : System.IDisposable
 	{
 		await RefreshChannelAsync();
 		var manager = _manager;
-		if (manager == null) return new UpdateCheckResult(UpdateCheckStatus.NotSupported, null);
+		// A build that Velopack didn't install (a dev or copied build) can't check: its
+		// CheckForUpdatesAsync throws NotInstalledException.
+		if (manager == null || !manager.IsInstalled) return new UpdateCheckResult(UpdateCheckStatus.NotSupported, null);
 
 		try
 		{
@@ -215,7 +217,7 @@ internal sealed class AutoUpdater : System.IDisposable
 	/// </summary>
 	internal enum UpdateCheckStatus
 	{
-		NotSupported,   // no Velopack manager bound
+		NotSupported,   // no Velopack manager bound, or not an installed build
 		UpToDate,       // checked successfully, already on the latest
 		UpdateAvailable,// newer build is published
 		Failed,         // the check threw
