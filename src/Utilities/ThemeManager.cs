@@ -34,17 +34,17 @@ internal static class ThemeManager
     internal static void ApplyFromSettings(ISettingsStore settings)
     {
         // A missing or null setting follows the system theme.
-        string pref = settings.GetString("general.appearance", "System") ?? "System";
+        string pref = settings.GetString(SettingsKeys.Appearance, "system") ?? "system";
         Apply(Resolve(pref));
     }
 
     /// <summary>
-    /// Matching is exact and case-sensitive; anything else, including "dark", follows Windows.
+    /// Case is ignored ("dark", "Dark"); anything else, "system" included, follows Windows.
     /// </summary>
-    internal static bool Resolve(string appearance) => appearance switch
+    internal static bool Resolve(string appearance) => appearance.ToLowerInvariant() switch
     {
-        "Dark" => true,
-        "Light" => false,
+        "dark" => true,
+        "light" => false,
         _ => IsSystemDark()
     };
 

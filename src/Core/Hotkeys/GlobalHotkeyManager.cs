@@ -212,7 +212,9 @@ internal sealed class GlobalHotkeyManager : IDisposable
             "F9" => 0x78, "F10" => 0x79, "F11" => 0x7A, "F12" => 0x7B,
             "SPACE" => 0x20, "ENTER" or "RETURN" => 0x0D, "BACKSPACE" => 0x08,
             "DEL" or "DELETE" => 0x2E, "ESC" or "ESCAPE" => 0x1B, "TAB" => 0x09,
-            _ => 0u
+            // Any other key by the WPF Key name the shortcut recorder saves (Back, Home, OemPlus, F13…).
+            _ => Enum.TryParse<System.Windows.Input.Key>(keyPart, ignoreCase: true, out var key)
+                ? (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key) : 0u
         };
 
         return vk != 0;
