@@ -123,8 +123,8 @@ internal static class SettingsKeys
     /// <summary>
     /// Opt-in PII crash reports via Sentry (PR #55). Default off. The app
     /// never tries to initialise Sentry unless this flips to <c>true</c>
-    /// AND a DSN is baked in. Read once at <c>App.OnStartup</c>; UI toggle
-    /// takes effect on next launch.
+    /// AND a DSN is baked in. Read at startup; the Settings toggle applies
+    /// it at once through <c>CrashReporting.SetAllowed</c>.
     /// </summary>
     public const string CrashReportsEnabled = "crash_reports_enabled";
 

@@ -39,8 +39,10 @@ public partial class LoginView : System.Windows.Controls.UserControl
             app.GetRequiredService<ISettingsStore>(),
             app.GetService<AutoUpdater>());
         DataContext = _vm;
-        // Unhooks the auth and session events so the shared services don't keep this view model
-        // alive after the view leaves.
+        // Hooks the auth and session events while the view shows and unhooks them when it leaves,
+        // so the shared services don't keep this view model alive. MainWindow shows the same view
+        // again later, so Loaded hooks them again.
+        Loaded += (_, _) => _vm.Attach();
         Unloaded += (_, _) => _vm.Detach();
     }
 
@@ -198,6 +200,15 @@ internal sealed partial class LoginViewModel : ObservableObject
         _message = session.Message;
         _isAuthorizing = auth.IsAuthorizing;
         _errorMessage = auth.LastError;
+    }
+
+    /// <summary>Hooks the events, once, and catches up on what changed while unhooked.</summary>
+    public void Attach()
+    {
+        Detach();
+        Message = _session.Message;
+        IsAuthorizing = _auth.IsAuthorizing;
+        ErrorMessage = _auth.LastError;
         _auth.StateChanged += OnAuthStateChanged;
         _session.LoginRequired += OnLoginRequired;
     }

@@ -107,6 +107,9 @@ public partial class MainWindow : Window
     private static UIElement CreateSectionView(string key) => key switch
     {
         "placeholder" => new FeaturePlaceholderView(),
+        "login" => new LoginView(),
+        "settings" => new Settings2.SettingsView(),
+        "about" => new About.AboutView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
