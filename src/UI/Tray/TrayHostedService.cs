@@ -204,10 +204,12 @@ internal sealed class TrayHostedService : IHostedService, IDisposable
             _elapsedTimer.Tick += (_, _) => UpdateTrayTooltip();
             _elapsedTimer.Start();
 
-            // Signed-out users see the window right away so they can log in.
-            if (!_auth.IsLoggedIn)
+            // Signed-out users see the window right away so they can log in; with no tray icon
+            // the window is the only way in.
+            if (!_auth.IsLoggedIn || !_trayIcon.Visible)
                 ShowMainWindow();
             WireQuickAccessToolbar();
+            WireHotkeys();
 
             // Start enabled scheduled captures.
             _scheduledCapture.Start();
@@ -373,10 +375,34 @@ internal sealed class TrayHostedService : IHostedService, IDisposable
             ShowMainWindow("screenshot");
             screenshotVm?.CaptureWindowCommand.Execute(null);
         });
-        toolbar.OnRecordScreen = () => Application.Current.Dispatcher.InvokeAsync(() => { ShowMainWindow("record"); });
-        toolbar.OnRecordRegion = () => Application.Current.Dispatcher.InvokeAsync(() => { ShowMainWindow("record"); });
+        toolbar.OnRecordScreen = () => Application.Current.Dispatcher.InvokeAsync(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("screen"); });
+        toolbar.OnRecordRegion = () => Application.Current.Dispatcher.InvokeAsync(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("region"); });
         toolbar.OnStartTracking = () => _controller.StartAsync(null, null, string.Empty, string.Empty);
         toolbar.OnStopTracking = () => _controller.StopAsync();
+    }
+
+    /// <summary>
+    /// Binds the global shortcuts to the main window and points each at the capture or recording
+    /// its name says, behind the login gate. Actions with no such call stay unbound.
+    /// </summary>
+    private void WireHotkeys()
+    {
+        var app = Application.Current as MelbeNor.App.CaldafenApp;
+        var hotkeys = app?.GetRequiredService<MelbeNor.Core.Hotkeys.GlobalHotkeyManager>();
+        var screenshotVm = app?.GetRequiredService<ScreenshotViewModel>();
+        if (hotkeys is null || screenshotVm is null) return;
+        Action Gated(Action action) => () => { if (_auth.EnsureLoggedIn(AuthReason.Capture)) action(); };
+        hotkeys.CaptureFullScreen = Gated(() => screenshotVm.CaptureFullScreenCommand.Execute(null));
+        hotkeys.CaptureRegion = Gated(() => screenshotVm.CaptureRegionCommand.Execute(null));
+        hotkeys.CaptureWindow = Gated(() => screenshotVm.CaptureWindowCommand.Execute(null));
+        hotkeys.CapturePreviousArea = Gated(() => _ = screenshotVm.CapturePreviousAreaAsync());
+        hotkeys.SelfTimer = Gated(() => _ = screenshotVm.CaptureFullScreenAfterTimerAsync());
+        hotkeys.CaptureAreaCopy = Gated(() => _ = screenshotVm.CaptureAreaSilentAsync(true));
+        hotkeys.CaptureAreaSave = Gated(() => _ = screenshotVm.CaptureAreaSilentAsync(false));
+        hotkeys.ToggleDesktopIcons = Gated(DesktopIcons.Toggle);
+        hotkeys.RecordScreen = Gated(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("screen"); });
+        hotkeys.RecordRegion = Gated(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("region"); });
+        hotkeys.Attach(_mainWindow);
     }
 
     private void OnStateChanged(object? sender, PropertyChangedEventArgs e)
