@@ -58,7 +58,7 @@ public sealed class ElementDto
 
     /// <summary>
     /// Elements built here never have a null Width, Inverted or IsHighlighter, but deserialized
-    /// ones can. AutoDetected is not set here and stays null.
+    /// ones can. AutoDetected is not a parameter; the serializer sets it on redactions.
     /// </summary>
     public ElementDto(string type, string color, double width,
         double? X1=null, double? Y1=null, double? X2=null, double? Y2=null,

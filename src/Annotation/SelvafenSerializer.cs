@@ -222,7 +222,6 @@ public sealed class SelvafenSerializer
 
     private static ElementDto ElementToDto(AnnotationElement el)
     {
-        el.BoundingBox();
         string col = ColorToHex(el.DrawColor);
         // The order of cases matters wherever one element type derives from another, because the
         // first matching pattern wins. Blur, spotlight and redact store black and width 0, since
@@ -239,7 +238,7 @@ public sealed class SelvafenSerializer
             FilledEllipseElement fee => new ElementDto("fellipse", col, 0, fee.X1, fee.Y1, fee.X2, fee.Y2),
             BlurElement be => new ElementDto("blur", "#000000", 0, be.X1, be.Y1, be.X2, be.Y2, false, false),
             SpotlightElement spe => new ElementDto("spotlight", "#000000", 0, spe.X1, spe.Y1, spe.X2, spe.Y2, false, false),
-            RedactElement rde => new ElementDto("redact", "#000000", 0, rde.X1, rde.Y1, rde.X2, rde.Y2, false, false),
+            RedactElement rde => new ElementDto("redact", "#000000", 0, rde.X1, rde.Y1, rde.X2, rde.Y2, false, false) { AutoDetected = rde.AutoDetected },
             CalloutElement cle => new ElementDto("callout", col, cle.Width, cle.X1, cle.Y1, cle.X2, cle.Y2, false, false, null, cle.Text,
                 TailX: cle.TailX, TailY: cle.TailY, AnchorSide: cle.AnchorSide, CalloutId: cle.CalloutId),
             FilledCalloutElement fce => new ElementDto("filledCallout", col, fce.Width, fce.X1, fce.Y1, fce.X2, fce.Y2, false, false, null, fce.Text,
@@ -273,7 +272,7 @@ public sealed class SelvafenSerializer
             "fellipse" => new FilledEllipseElement(id, color, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0),
             "blur" => new BlurElement(id, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0),
             "spotlight" => new SpotlightElement(id, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0),
-            "redact" => new RedactElement(id, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0),
+            "redact" => new RedactElement(id, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0, dto.AutoDetected ?? false),
             "callout" => new CalloutElement(id, color, dto.Width ?? 3, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0, dto.Text ?? "", dto.TailX, dto.TailY, dto.AnchorSide, dto.CalloutId ?? ""),
             "filledCallout" => new FilledCalloutElement(id, color, dto.Width ?? 3, dto.X1 ?? 0, dto.Y1 ?? 0, dto.X2 ?? 0, dto.Y2 ?? 0, dto.Text ?? "", dto.TailX, dto.TailY, dto.AnchorSide, dto.CalloutId ?? ""),
             "text" => new TextElement(id, color, dto.X1 ?? 0, dto.Y1 ?? 0, (dto.X2 ?? 200) - (dto.X1 ?? 0), (dto.Y2 ?? 50) - (dto.Y1 ?? 0), dto.FontSize ?? 20, dto.Text ?? "", dto.AutoHeight ?? true),

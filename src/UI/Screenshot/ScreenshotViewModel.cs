@@ -432,10 +432,16 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
                 FileName = rec.FileName,
                 Filter = rec.Format == "jpg" ? "JPEG image (*.jpg)|*.jpg" : "PNG image (*.png)|*.png",
             };
-            // The copy is skipped if the source file no longer exists, for example after it was
-            // deleted from the HUD. An existing target file is overwritten.
-            if (dlg.ShowDialog() == true && File.Exists(rec.FilePath))
-                File.Copy(rec.FilePath, dlg.FileName, overwrite: true);
+            // The rendered image is written in the capture's format. Nothing is written if the
+            // capture no longer loads, for example after it was deleted from the HUD. An existing
+            // target file is overwritten.
+            if (dlg.ShowDialog() == true && _store.LoadRenderedImage(rec) is { } image)
+            {
+                BitmapEncoder enc = rec.Format == "jpg" ? new JpegBitmapEncoder() : new PngBitmapEncoder();
+                enc.Frames.Add(BitmapFrame.Create(image));
+                using var fs = File.Create(dlg.FileName);
+                enc.Save(fs);
+            }
         }
         catch (Exception e) { _logger.LogWarning(e, "Save-as failed"); }
     }
