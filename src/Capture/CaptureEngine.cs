@@ -135,7 +135,9 @@ internal sealed class CaptureEngine
             NativeMethods.GetDIBits(dc, hBitmap, 0, (uint)h, pixels, ref info, 0);
             NativeMethods.ReleaseDC(nint.Zero, dc);
 
-            var source = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, stride);
+            // GDI does not keep the fourth byte of a 32-bit pixel, so it is read as padding (Bgr32):
+            // read as alpha it can leave the whole capture transparent.
+            var source = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, pixels, stride);
             // A frozen bitmap built on the Task.Run worker can be used from the UI thread.
             source.Freeze();
             return source;

@@ -1,9 +1,21 @@
-using System.Windows;
+using MelbeNor.UI;
 
 namespace MelbeNor.Capture;
 
-// SCAFFOLD: signatures only, written by the capture-windows work.
-internal sealed class MonitorPickerWindow : Window
+/// <summary>Lets the user choose the monitor a full-screen capture takes; primary first.</summary>
+internal sealed class MonitorPickerWindow : CapturePickerWindow
 {
-    internal static MonitorInfo? Pick(string prompt) => throw new NotImplementedException();
+    private MonitorPickerWindow(MonitorPickerVm vm) : base(vm.Prompt)
+    {
+        foreach (var tile in vm.Monitors)
+            AddChoice(tile.Monitor, RX.Computer, tile.Label,
+                $"{tile.ResolutionLabel} · {tile.DeviceName} {tile.PrimaryLabel}".TrimEnd());
+    }
+
+    /// <summary>Modal; null when cancelled.</summary>
+    internal static MonitorInfo? Pick(string prompt)
+    {
+        var tiles = MonitorEnumerator.GetAll().Select(m => new MonitorTileVm(m)).ToList();
+        return new MonitorPickerWindow(new MonitorPickerVm(prompt, tiles)).ShowPick<MonitorInfo>();
+    }
 }
