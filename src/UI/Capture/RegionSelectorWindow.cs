@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Path = System.Windows.Shapes.Path;
@@ -33,7 +32,7 @@ internal sealed class RegionSelectorWindow : Window
     internal static CaptureResult? PickForCaptureWithImage()
     {
         var desktop = VirtualScreen();
-        var still = CaptureDirect(new Rect(desktop.X, desktop.Y, desktop.Width, desktop.Height));
+        var still = CaptureRegionDirect(new Rect(desktop.X, desktop.Y, desktop.Width, desktop.Height));
         if (still is null) return null;
 
         var window = new RegionSelectorWindow(still.Image, desktop);
@@ -47,9 +46,7 @@ internal sealed class RegionSelectorWindow : Window
     }
 
     /// <summary>Captures a region given in screen pixels, with no selection.</summary>
-    internal static CaptureResult? CaptureRegionDirect(Rect region) => CaptureDirect(region);
-
-    private static CaptureResult? CaptureDirect(Rect region)
+    internal static CaptureResult? CaptureRegionDirect(Rect region)
     {
         var engine = (Application.Current as MelbeNor.App.CaldafenApp)?.GetService<CaptureEngine>();
         // The copy runs on a pool thread and never needs this one, so waiting here cannot deadlock.
@@ -102,10 +99,18 @@ internal sealed class RegionSelectorWindow : Window
         _root.SizeChanged += (_, _) => _whole.Rect = new Rect(0, 0, _root.ActualWidth, _root.ActualHeight);
         Content = _root;
 
-        // Placed in pixels once the handle exists, so the window covers every monitor whatever
-        // their scaling; the still is stretched over it and positions map back by proportion.
-        SourceInitialized += (_, _) => SetWindowPos(new WindowInteropHelper(this).Handle, nint.Zero,
-            _desktop.X, _desktop.Y, _desktop.Width, _desktop.Height, SWP_NOZORDER | SWP_NOACTIVATE);
+        // Placed once the handle exists, when the pixel-to-unit scale is known, so the window covers
+        // every monitor; the still is stretched over it and positions map back by proportion.
+        SourceInitialized += (_, _) =>
+        {
+            var toUnits = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+            var topLeft = toUnits.Transform(new Point(_desktop.X, _desktop.Y));
+            var size = toUnits.Transform(new Vector(_desktop.Width, _desktop.Height));
+            Left = topLeft.X;
+            Top = topLeft.Y;
+            Width = size.X;
+            Height = size.Y;
+        };
         Loaded += (_, _) => { Activate(); Focus(); };
     }
 
@@ -174,8 +179,6 @@ internal sealed class RegionSelectorWindow : Window
         GetSystemMetrics(SM_CXVIRTUALSCREEN), GetSystemMetrics(SM_CYVIRTUALSCREEN));
 
     private const int SM_XVIRTUALSCREEN = 76, SM_YVIRTUALSCREEN = 77, SM_CXVIRTUALSCREEN = 78, SM_CYVIRTUALSCREEN = 79;
-    private const uint SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010;
 
     [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
-    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
 }

@@ -107,6 +107,7 @@ public partial class MainWindow : Window
     private static UIElement CreateSectionView(string key) => key switch
     {
         "placeholder" => new FeaturePlaceholderView(),
+        "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
