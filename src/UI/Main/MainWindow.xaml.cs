@@ -110,6 +110,7 @@ public partial class MainWindow : Window
         "login" => new LoginView(),
         "settings" => new Settings2.SettingsView(),
         "about" => new About.AboutView(),
+        "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
