@@ -41,6 +41,15 @@ public partial class MainWindow : Window
         _clock.Tick += (_, _) => TimerText.Text = tracking.ElapsedFormatted;
         _clock.Start();
         ShowSection();
+        var screenshots = (Application.Current as MelbeNor.App.CaldafenApp)?.GetRequiredService<MelbeNor.UI.Screenshot.ScreenshotViewModel>();
+        if (screenshots is not null) screenshots.OpenAnnotation += OpenAnnotation;
+    }
+
+    /// <summary>Opens a capture in the annotation editor, with the Screenshot section behind it.</summary>
+    private void OpenAnnotation(MelbeNor.Capture.CaptureRecord record)
+    {
+        ViewModel.ActiveSection = "screenshot";
+        MelbeNor.UI.Annotation.AnnotationEditorWindow.OpenCapture(record);
     }
 
     internal MainWindowViewModel ViewModel { get; }
@@ -107,6 +116,10 @@ public partial class MainWindow : Window
     private static UIElement CreateSectionView(string key) => key switch
     {
         "placeholder" => new FeaturePlaceholderView(),
+        "login" => new LoginView(),
+        "settings" => new Settings2.SettingsView(),
+        "about" => new About.AboutView(),
+        "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
