@@ -121,9 +121,7 @@ internal sealed class AnnotationCanvas : Canvas
             _doc.Remove(gone.First());
             return;
         }
-        var state = _doc.CurrentState();
-        _doc.Snapshot();
-        _doc.LoadFromSnapshot(state with { Items = state.Items.Where(e => !gone.Contains(e.Id)).ToList() });
+        EditItems(items => items.Where(e => !gone.Contains(e.Id)));
     }
 
     // ── Coordinates ─────────────────────────────────────────────────────────
@@ -202,6 +200,8 @@ internal sealed class AnnotationCanvas : Canvas
         dc.Pop();
 
         DrawSelection(dc);
+        // Shows where the text goes while the box is still empty.
+        if (_editing is not null) dc.DrawRectangle(null, DashedPen(), ToScreen(Box(_editing)));
         if (_drag is { Kind: DragKind.Marquee } m)
             dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 30, 136, 229)), DashedPen(), ToScreen(new Rect(m.Start, m.Current)));
     }
@@ -315,7 +315,8 @@ internal sealed class AnnotationCanvas : Canvas
         }
         else if (_cropDraft is not null)
         {
-            _cropDraft = Rect.Intersect(new Rect(_drawStart, p), ImageRect);
+            var crop = Rect.Intersect(new Rect(_drawStart, p), ImageRect);
+            _cropDraft = crop.IsEmpty ? new Rect(_drawStart, _drawStart) : crop;
         }
         else if (_draft is not null)
         {
@@ -502,9 +503,15 @@ internal sealed class AnnotationCanvas : Canvas
             return;
         }
         var byId = updated.ToDictionary(e => e.Id);
+        EditItems(items => items.Select(e => byId.GetValueOrDefault(e.Id) ?? e));
+    }
+
+    /// <summary>Changes several elements at once, as one undo step and one Changed.</summary>
+    private void EditItems(Func<IEnumerable<AnnotationElement>, IEnumerable<AnnotationElement>> edit)
+    {
         var state = _doc.CurrentState();
         _doc.Snapshot();
-        _doc.LoadFromSnapshot(state with { Items = state.Items.Select(e => byId.GetValueOrDefault(e.Id) ?? e).ToList() });
+        _doc.LoadFromSnapshot(state with { Items = edit(state.Items).ToList() });
     }
 
     private Cursor? CursorAt(WpfPoint p)
