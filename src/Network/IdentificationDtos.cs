@@ -89,6 +89,13 @@ internal sealed class RecordedTourFetchStep
 
     [JsonPropertyName("screenshot_url")]
     public string? ScreenshotUrl { get; set; }
+
+    /// <summary>Where the step's marker sits on its screenshot, in percent; absent reads as null.</summary>
+    [JsonPropertyName("marker_x")]
+    public double? MarkerX { get; set; }
+
+    [JsonPropertyName("marker_y")]
+    public double? MarkerY { get; set; }
 }
 
 /// <summary>
