@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
+using MelbeNor.Core.Privacy;
 using MelbeNor.Network;
 using Microsoft.Extensions.Logging;
 
@@ -363,7 +364,7 @@ internal sealed class TourLocalStore : ITourLocalStore
     // --------------------------------------------------------- foxtour io
 
     /// <summary>Brings the canonical .foxtour up to date with the workspace and
-    /// copies it to the chosen destination.</summary>
+    /// writes its shareable copy (personal data covered) to the chosen destination.</summary>
     public async Task ExportAsFoxTourAsync(string tourId, string destPath)
     {
         var dir = WorkspaceDir(tourId);
@@ -372,7 +373,7 @@ internal sealed class TourLocalStore : ITourLocalStore
 
         var canonical = await ResolveCanonicalPathAsync(tourId)
             ?? throw new InvalidOperationException("This SOP has not been saved yet.");
-        File.Copy(canonical, destPath, overwrite: true);
+        SopSharePrivacy.WriteShareableCopy(canonical, destPath);
     }
 
     public async Task<TourLocalMetadata?> ImportFoxTourAsync(string foxtourPath)
@@ -473,6 +474,10 @@ internal sealed class TourLocalStore : ITourLocalStore
         var metadata = await LoadMetadataAsync(tourId);
         if (metadata is null)
             return new RecordedTourCreateRequest(string.Empty, string.Empty, string.Empty, null, string.Empty, new List<RecordedTourStep>());
+
+        // A screenshot still waiting for the personal-data check does not leave the PC.
+        if (metadata.Shots.Any(s => s.KindRaw != "section" && s.PersonalDataCheckPending))
+            throw new SopPersonalDataCheckPendingException();
 
         var apiSteps = new List<RecordedTourStep>();
         var shotIndex = 0;

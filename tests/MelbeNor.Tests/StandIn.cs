@@ -41,6 +41,15 @@ public sealed class StandIn : IAsyncLifetime
         Data.Dispose();
     }
 
+    /// <summary>A tour store whose workspaces and .foxtour files lie in this server's data folder.</summary>
+    internal TourLocalStore Tours(ISettingsStore settings)
+    {
+        Environment.SetEnvironmentVariable("CALDAFEN_TOURS_ROOT", Data["tours"]);
+        Environment.SetEnvironmentVariable("CALDAFEN_SOPS_ROOT", Data["sops"]);
+        Directory.CreateDirectory(Data["sops"]);
+        return new TourLocalStore(settings, NullLogger<TourLocalStore>.Instance);
+    }
+
     /// <summary>
     /// Signs in as the app does: the browser opens the sign-in page with an S256 challenge and
     /// comes back with a code, which the client exchanges for a key.

@@ -120,6 +120,7 @@ public partial class MainWindow : Window
         "settings" => new Settings2.SettingsView(),
         "about" => new About.AboutView(),
         "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
+        "sop" => new MelbeNor.UI.Sop.SopView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }

@@ -45,6 +45,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         this._logger = logger;
         this._files = files;
         this._redactor = redactor;
+        OnSelectedTagsChanged(SelectedTags);
     }
 
     [ObservableProperty]
@@ -85,6 +86,18 @@ internal sealed partial class SopComposerViewModel : ObservableObject
 
     [ObservableProperty]
     private ObservableCollection<TourTagOption> _selectedTags = new();
+
+    /// <summary>
+    /// A tag added or removed is written to the metadata and marks the SOP unsaved, so autosave
+    /// stores it. Restoring the saved tags replaces the collection and writes nothing.
+    /// </summary>
+    partial void OnSelectedTagsChanged(ObservableCollection<TourTagOption> value) =>
+        value.CollectionChanged += (_, _) =>
+        {
+            if (_loadedMeta is null) return;
+            _loadedMeta.Tags = value.Select(t => new TourTag { Id = t.Id, Name = t.Name }).ToList();
+            HasUnsavedChanges = true;
+        };
 
     [ObservableProperty]
     private ObservableCollection<TourCategory> _categoryCatalog = new();
@@ -191,6 +204,9 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         // creates a record the way SaveAsync can.
         if (_loadedMeta is null)
             return;
+        // Cleared before the snapshot below, so the next edit (one made while this save runs
+        // included) sets the flag again and restarts the debounce.
+        HasUnsavedChanges = false;
         try
         {
             _loadedMeta.Name = Title;
@@ -633,6 +649,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         shot.ImagePath = _store.GetShotImagePath(_loadedMeta.Id, shot.ShotId);
         shotMeta.HasOriginal = true;
         shotMeta.IsDirtyScreenshot = true;
+        await CoverPersonalDataAsync(shotMeta, pngBytes);
 
         Screenshots.Add(shot);
         SelectedStep = shot.Steps[0];
@@ -685,7 +702,50 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         shot.ImagePath = _store.GetShotImagePath(_loadedMeta.Id, shot.ShotId);
         shotMeta.HasOriginal = true;
         shotMeta.IsDirtyScreenshot = true;
+        await CoverPersonalDataAsync(shotMeta, pngBytes);
         HasUnsavedChanges = true;
+    }
+
+    /// <summary>
+    /// Covers the personal data found on a shot's new image in the shot's document; autosave then
+    /// draws the covered image. When recognition fails the shot is marked as waiting for the
+    /// check, which keeps it from being uploaded or exported until a later pass checks it.
+    /// </summary>
+    private async Task CoverPersonalDataAsync(TourShot shotMeta, byte[] pngBytes)
+    {
+        if (_redactor is null) return;
+        var doc = await LoadShotDocumentAsync(shotMeta.Id);
+        try
+        {
+            var count = await _redactor.ApplyAsync(SopPersonalDataRedactor.LoadBitmap(pngBytes), doc);
+            shotMeta.AutoHiddenCount = count;
+            shotMeta.PersonalDataCheckPending = false;
+            // No count while the check is on means no text-recognition language is installed.
+            shotMeta.PersonalDataNotChecked = count is null && _redactor.IsActive;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning("Personal-data check failed for a SOP screenshot: {Type}", ex.GetType().Name);
+            shotMeta.AutoHiddenCount = null;
+            shotMeta.PersonalDataCheckPending = true;
+        }
+    }
+
+    /// <summary>
+    /// Stores pending edits, then runs the personal-data check on the shots still waiting for it
+    /// and takes over the metadata it saved, so the next autosave does not put the waiting marks
+    /// back. The checked shots' cached documents are dropped: the check rewrote their annotations.
+    /// </summary>
+    private async Task EnsurePersonalDataCheckedAsync()
+    {
+        if (_loadedMeta is null || _redactor is null) return;
+        if (HasUnsavedChanges) await AutosaveAsync();
+        var waiting = _loadedMeta.Shots.Where(s => s.PersonalDataCheckPending || s.PersonalDataNotChecked)
+                                       .Select(s => s.Id).ToList();
+        var checkedMeta = await _redactor.EnsureCheckedAsync(_store, _loadedMeta.Id);
+        if (checkedMeta is null) return;
+        _loadedMeta = checkedMeta;
+        foreach (var id in waiting) _shotDocs.Remove(id);
     }
 
     private static byte[] EncodePng(BitmapSource src)
@@ -880,8 +940,12 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         IsSaving = true;
         try
         {
+            await EnsurePersonalDataCheckedAsync();
             var (result, _) = await TourPushService.PushAsync(
                 _api, _store, _loadedMeta.Id, _loadedMeta.OdooTourId, false, files: _files);
+            // An answer without a tour id saved nothing on the server.
+            if (result.TourId <= 0)
+                throw new InvalidOperationException(result.Message ?? "The server did not save the SOP.");
             // The tour is marked uploaded and metadata is reloaded so that OdooTourId and
             // NeedsSync reflect the store. A later push passes the existing remote id instead of
             // creating a new tour.
@@ -940,6 +1004,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         if (dlg.ShowDialog() != true) return;
         try
         {
+            await EnsurePersonalDataCheckedAsync();
             await _store.ExportAsFoxTourAsync(_loadedMeta.Id, dlg.FileName);
             StatusMessage = $"Exported to {Path.GetFileName(dlg.FileName)}";
         }

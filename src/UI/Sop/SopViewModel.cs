@@ -49,6 +49,12 @@ internal sealed partial class SopViewModel : ObservableObject
 
     partial void OnActiveFilterChanged(SopFilter value) => ApplyFilter();
 
+    /// <summary>Narrows the list to the SOPs whose name holds this text.</summary>
+    [ObservableProperty]
+    private string _searchText = string.Empty;
+
+    partial void OnSearchTextChanged(string value) => ApplyFilter();
+
     [ObservableProperty]
     private ObservableCollection<FilterItemVm> _filterCategories = new();
 
@@ -209,6 +215,10 @@ internal sealed partial class SopViewModel : ObservableObject
 
         if (selectedTagNames.Count > 0)
             filtered = filtered.Where(c => c.Meta.Tags?.Any(t => selectedTagNames.Contains(t.Name)) == true);
+
+        var query = SearchText.Trim();
+        if (query.Length > 0)
+            filtered = filtered.Where(c => c.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
 
         var result = filtered.ToList();
         Sops = new ObservableCollection<SopCardVm>(result);
@@ -409,6 +419,10 @@ internal sealed partial class SopViewModel : ObservableObject
             foreach (var card in selected)
             {
                 BusyMessage = $"Syncing \"{card.Name}\"…";
+                // Screenshots still waiting for the personal-data check are checked first; one the
+                // check could not clear keeps the SOP from uploading (the failure below says so).
+                if (_redactor is not null)
+                    await _redactor.EnsureCheckedAsync(_store, card.Meta.Id);
                 // A non-null result is the failure message for that card; failures are collected
                 // rather than thrown so one bad tour doesn't stop the rest of the batch.
                 var err = await _syncEngine.UploadTourAsync(card.Meta.Id);

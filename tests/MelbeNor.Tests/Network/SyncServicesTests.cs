@@ -54,11 +54,8 @@ public sealed class SyncServicesTests(StandIn server) : IClassFixture<StandIn>
     [Fact]
     public async Task A_sop_is_pushed_by_fingerprint_updated_and_created_again_after_the_server_lost_it()
     {
-        Environment.SetEnvironmentVariable("CALDAFEN_TOURS_ROOT", server.Data["tours"]);
-        Environment.SetEnvironmentVariable("CALDAFEN_SOPS_ROOT", server.Data["sops"]);
-        Directory.CreateDirectory(server.Data["sops"]);
         var (settings, _, api) = await server.SignInAsync();
-        var tours = new TourLocalStore(settings, NullLogger<TourLocalStore>.Instance);
+        var tours = server.Tours(settings);
         var files = new SopFileSync(new FileUploader(api, new SyncUploadStore(server.Data[Guid.NewGuid().ToString()])),
             api.GetWhoAmIAsync, () => settings.ServerUrl + "|" + settings.Database, null);
         var engine = new SyncEngine(api, tours, new PendingDataStore(server.Data[Guid.NewGuid().ToString()]), settings, files, NullLogger<SyncEngine>.Instance);

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text.Json.Nodes;
 using MelbeNor.Core.Privacy;
 using MelbeNor.Persistence;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -64,14 +63,15 @@ public sealed class TourLocalStoreTests : IDisposable
         Assert.Equal([20.0, 50.0], meta.Steps.Select(s => s.MarkerX));
         Assert.Equal([1, 2, 3], File.ReadAllBytes(_store.GetShotImagePath(meta.Id, "s00")!));
 
+        // While the personal-data check is pending, the SOP leaves neither as a file nor by upload.
         var export = _dir["shared.foxtour"];
-        await _store.ExportAsFoxTourAsync(meta.Id, export);
-        using (var zip = ZipFile.OpenRead(export))
-        {
-            var shots = JsonNode.Parse(zip.GetEntry("metadata.json")!.Open())!["shots"]!.AsArray();
-            Assert.True(shots[1]![SopSharePrivacy.PendingKey]!.GetValue<bool>());
-        }
+        await Assert.ThrowsAsync<SopPersonalDataCheckPendingException>(() => _store.ExportAsFoxTourAsync(meta.Id, export));
+        await Assert.ThrowsAsync<SopPersonalDataCheckPendingException>(() => _store.BuildCreateRequestAsync(meta.Id));
+        Assert.False(File.Exists(export));
 
+        meta.Shots[1].PersonalDataCheckPending = false;
+        await _store.UpdateMetadataAsync(meta.Id, meta);
+        await _store.ExportAsFoxTourAsync(meta.Id, export);
         var imported = await _store.ImportFoxTourAsync(export);
         Assert.Equal("Quotes (imported)", imported!.Name);
         Assert.Equal(2, imported.Steps.Count);
@@ -79,5 +79,25 @@ public sealed class TourLocalStoreTests : IDisposable
         var request = await _store.BuildCreateRequestAsync(imported.Id, forCreate: true);
         Assert.Equal(["line_section", "step", "step"], request.Steps.Select(s => s.DisplayType));
         Assert.Equal(Convert.ToBase64String([1, 2, 3]), request.Steps[1].ScreenshotB64);
+    }
+
+    [Fact]
+    public async Task An_export_carries_the_covered_image_in_place_of_the_original()
+    {
+        var meta = await _store.CreateAsync(new TourExportPayload { SessionUuid = "s", TourName = "Pay", Steps = [] });
+        meta.Shots.Add(new TourShot { Id = "s1", HasOriginal = true });
+        await _store.UpdateMetadataAsync(meta.Id, meta);
+        await _store.SaveOriginalByShotIdAsync(meta.Id, "s1", [1, 1]);
+        await _store.SaveAnnotatedAsync(meta.Id, "s1", [2, 2]);
+        await _store.SaveAnnotationStateAsync(meta.Id, "s1", """{"items":[{"t":"redact"}]}""");
+
+        var export = _dir["pay.foxtour"];
+        await _store.ExportAsFoxTourAsync(meta.Id, export);
+
+        using var zip = ZipFile.OpenRead(export);
+        using var original = new MemoryStream();
+        zip.GetEntry("originals/s1.png")!.Open().CopyTo(original);
+        Assert.Equal([2, 2], original.ToArray());
+        Assert.Null(zip.GetEntry("annotation_state/s1.json"));
     }
 }
