@@ -43,6 +43,9 @@ public partial class SopComposerView : UserControl
             if (e.NewValue is SopComposerViewModel now) now.PropertyChanged += Composer_PropertyChanged;
             BuildCategoryRows();
         };
+        // A step's read-only text box marks drag events handled; the list still places the drop.
+        ShotList.AddHandler(DragOverEvent, new DragEventHandler(ShotList_DragOver), handledEventsToo: true);
+        ShotList.AddHandler(DropEvent, new DragEventHandler(ShotList_Drop), handledEventsToo: true);
     }
 
     /// <summary>The SOP being edited; null while none is open.</summary>
@@ -192,6 +195,8 @@ public partial class SopComposerView : UserControl
         if (sender is FrameworkElement { DataContext: SopStepVm or SopScreenshotVm } handle)
         {
             _pressed = (e.GetPosition(this), handle.DataContext);
+            // Captured, so the drag starts even when the pointer leaves the small handle quickly.
+            handle.CaptureMouse();
             e.Handled = true;
         }
     }
@@ -202,12 +207,14 @@ public partial class SopComposerView : UserControl
         if (e.LeftButton != MouseButtonState.Pressed)
         {
             _pressed = null;
+            source.ReleaseMouseCapture();
             return;
         }
         var now = e.GetPosition(this);
         if (Math.Abs(now.X - p.At.X) < SystemParameters.MinimumHorizontalDragDistance
             && Math.Abs(now.Y - p.At.Y) < SystemParameters.MinimumVerticalDragDistance) return;
         _pressed = null;
+        source.ReleaseMouseCapture();
         Composer?.ClearInlineEditors();
         var data = new DataObject(p.Item is SopStepVm ? StepFormat : ShotFormat, p.Item);
         try

@@ -30,7 +30,8 @@ public partial class TourImportPickerWindow : Window
         _logger = loggerFactory.CreateLogger<TourImportPickerWindow>();
         ServerText.Text = settings.ServerUrl;
         // Only a window already shown can own another.
-        if (Application.Current?.MainWindow is { IsVisible: true } main && main != this) Owner = main;
+        if ((Application.Current as MelbeNor.App.CaldafenApp)?.GetService<MelbeNor.UI.Main.MainWindow>() is { IsVisible: true } main)
+            Owner = main;
         Loaded += async (_, _) => await LoadRowsAsync();
         Closed += (_, _) => _cts.Cancel();
     }
@@ -110,6 +111,8 @@ public partial class TourImportPickerWindow : Window
             TourList.IsEnabled = true;
         }
 
+        // Closed while the last tour was arriving: there is no dialog left to answer.
+        if (_cts.IsCancellationRequested) return;
         if (failed.Count == 0)
         {
             DialogResult = true;
