@@ -4,10 +4,6 @@ using NAudio.Wave;
 
 namespace MelbeNor.Recording;
 
-/// <summary>One timestamped mic segment for a session that switches microphones mid-recording.
-/// <see cref="StartSeconds"/> is the timeline position where this segment begins.</summary>
-internal readonly record struct MicSegment(string Path, double StartSeconds);
-
 /// <summary>
 /// Records the microphone (WASAPI capture) and system audio (WASAPI loopback) to WAV files
 /// during the session. The microphone is written as one WAV segment per device.

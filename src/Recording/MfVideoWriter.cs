@@ -39,13 +39,8 @@ internal sealed class MfVideoWriter : IDisposable
             return;
         }
 
-        // ffmpeg を起動して stdin にパイプ
-        string ffmpeg = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        if (!File.Exists(ffmpeg))
-        {
-            // パス内の ffmpeg を試す
-            ffmpeg = "ffmpeg";
-        }
+        // ffmpeg を起動して stdin にパイプ (ffmpeg.exe beside the app, else the one on PATH)
+        string ffmpeg = Ffmpeg.Executable;
 
         try
         {
@@ -60,11 +55,7 @@ internal sealed class MfVideoWriter : IDisposable
                 RedirectStandardError = false,
                 CreateNoWindow = true
             };
-            foreach (var arg in new[]
-                     {
-                         "-y", "-f", "rawvideo", "-pix_fmt", "bgr24", "-s", $"{w}x{h}", "-r", $"{_opts.Fps}", "-i", "pipe:0",
-                         "-c:v", "libx264", "-preset", "fast", "-pix_fmt", "yuv420p", _opts.OutputPath
-                     })
+            foreach (var arg in Ffmpeg.EncodeArguments(w, h, _opts.Fps, _opts.OutputPath))
                 psi.ArgumentList.Add(arg);
 
             _ffmpegProcess = Process.Start(psi);
@@ -83,6 +74,9 @@ internal sealed class MfVideoWriter : IDisposable
             _usingFfmpeg = false;
         }
     }
+
+    /// <summary>The MP4 when ffmpeg took the frames, else the GIF that <see cref="FinalizeFallback"/> writes.</summary>
+    internal string WrittenPath => Ffmpeg.WrittenPath(_opts.OutputPath, _usingFfmpeg);
 
     internal void WriteFrame(byte[] pixelData, int frameIndex, long timestampHns = 0)
     {
@@ -172,7 +166,7 @@ internal sealed class MfVideoWriter : IDisposable
         if (w <= 0 || h <= 0) return;
 
         // The GIF is written next to the requested output with the extension swapped.
-        var outPath = Path.ChangeExtension(_opts.OutputPath, ".gif");
+        var outPath = WrittenPath;
         using var output = new System.IO.FileStream(outPath, FileMode.Create);
         var encoder = new System.Windows.Media.Imaging.GifBitmapEncoder();
         foreach (var f in Directory.GetFiles(_framesDir, "frame_*.raw").OrderBy(f => f))

@@ -12,19 +12,19 @@ internal sealed class VideoRecorder : IDisposable
     private readonly ILogger<VideoRecorder> _logger;
     private Thread? _captureThread;
     private CancellationTokenSource? _cts;
-    private volatile bool _isPaused;
-    private long _pausedOffset;
-    private long _pauseStartTick;
+    private FrameTimeline _timeline = new(30);
 
     internal bool IsRecording { get; private set; }
-    internal int FrameCount { get; private set; }
+    internal int FrameCount => _timeline.FrameCount;
     /// <summary>
-    /// Same tick arithmetic as the per-frame timestamp, converted to seconds and never below zero;
-    /// returns 0 before the first Start.
+    /// The frames written so far, in seconds; a pause writes none, so it is already left out.
+    /// Returns 0 before the first Start.
     /// </summary>
-    internal double TimelineSeconds => _opts is null
-        ? 0.0
-        : Math.Max(0, FrameCount * (10_000_000.0 / _opts.Fps) - _pausedOffset) / 10_000_000.0;
+    internal double TimelineSeconds => _opts is null ? 0.0 : _timeline.Seconds;
+
+    /// <summary>The file the recording was written to, once it has stopped: the MP4, or the GIF
+    /// the fallback wrote when ffmpeg could not be started.</summary>
+    internal string? WrittenPath { get; private set; }
 
     /// <summary>Delegate を注入して、最新のカメラフレームを取得する。null なら合成スキップ。</summary>
     internal Func<Bitmap?>? CameraFrameProvider { get; set; }
@@ -41,9 +41,8 @@ internal sealed class VideoRecorder : IDisposable
         _opts = opts;
         _cts = new CancellationTokenSource();
         IsRecording = true;
-        FrameCount = 0;
-        _isPaused = false;
-        _pausedOffset = 0;
+        _timeline = new FrameTimeline(opts.Fps);
+        WrittenPath = null;
         // The loop reads the token from _cts when the thread runs. A second Start is ignored while
         // recording, so _cts is not replaced under a running loop.
         _captureThread = new Thread(() => CaptureLoop(_cts.Token))
@@ -63,21 +62,9 @@ internal sealed class VideoRecorder : IDisposable
         _captureThread?.Join(TimeSpan.FromSeconds(35));
     }
 
-    internal void Pause()
-    {
-        if (_isPaused) return;
-        _isPaused = true;
-        _pauseStartTick = Environment.TickCount64;
-    }
+    internal void Pause() => _timeline.Pause();
 
-    internal void Resume()
-    {
-        if (!_isPaused) return;
-        // TickCount64 counts milliseconds and _pausedOffset counts 100 ns ticks, so the pause
-        // length is multiplied by 10,000 to match.
-        _pausedOffset += (Environment.TickCount64 - _pauseStartTick) * 10_000;
-        _isPaused = false;
-    }
+    internal void Resume() => _timeline.Resume();
 
     private void CaptureLoop(CancellationToken ct)
     {
@@ -102,7 +89,7 @@ internal sealed class VideoRecorder : IDisposable
                 var frameStart = DateTimeOffset.UtcNow;
                 // While paused, no frame is captured and FrameCount does not advance, so
                 // timestamps continue from the frame before the pause.
-                if (_isPaused) { Thread.Sleep(frameInterval); continue; }
+                if (_timeline.IsPaused) { Thread.Sleep(frameInterval); continue; }
                 var pixels = CaptureFrame(_opts);
                 if (pixels is not null)
                 {
@@ -128,13 +115,9 @@ internal sealed class VideoRecorder : IDisposable
                     }
 
                     // Timestamps are in 100 ns ticks: frame index times the tick length of one
-                    // frame, minus the paused time. At 30 fps frame 90 is 30,000,000 ticks, and
-                    // with 1.5 s paused the stamp is 15,000,000. A negative result is clamped to
-                    // zero.
-                    long ts = (long)(FrameCount * (10_000_000.0 / _opts.Fps)) - _pausedOffset;
-                    if (ts < 0) ts = 0;
-                    videoWriter.WriteFrame(pixels, FrameCount, ts);
-                    FrameCount++;
+                    // frame. At 30 fps frame 90 is 30,000,000 ticks, paused or not.
+                    videoWriter.WriteFrame(pixels, FrameCount, _timeline.NextFrameTicks);
+                    _timeline.Advance();
                 }
 
                 // Capture and composite time is subtracted from the frame interval. A frame slower
@@ -146,6 +129,7 @@ internal sealed class VideoRecorder : IDisposable
             }
 
             videoWriter.Close();
+            WrittenPath = videoWriter.WrittenPath;
         }
         catch (Exception ex)
         {
