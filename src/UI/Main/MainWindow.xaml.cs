@@ -111,6 +111,7 @@ public partial class MainWindow : Window
         "settings" => new Settings2.SettingsView(),
         "about" => new About.AboutView(),
         "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
+        "record" => new MelbeNor.UI.Record.RecordView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }

@@ -71,6 +71,7 @@ internal sealed class RecordingSession : IDisposable
         // capture.
         _bar.PauseToggled += paused => { if (paused) _videoRecorder?.Pause(); else _videoRecorder?.Resume(); };
         _audio.MicLevelChanged += level => _videoRecorder?.RaiseMicLevel(level);
+        if (_videoRecorder is not null) _videoRecorder.MicLevelChanged += _bar.SetMicLevel;
         _bar.MicToggled += on => _audio.SetMic(on);
         _bar.SysAudioToggled += on => _audio.SetSystem(on);
         _bar.MicDeviceSelected += id => { _settings?.Set("recording_mic_device_id", id); _audio.SetMicDevice(id); };
@@ -86,6 +87,8 @@ internal sealed class RecordingSession : IDisposable
         _bar.CameraToggled += on => SetCamera(on);
         _bar.MouseHiToggled += on => ToggleOverlay<MouseHighlightOverlay>(on);
         _bar.KeystrokeToggled += on => ToggleOverlay<KeystrokeDisplayOverlay>(on);
+        // Stop and discard both close the bar; the overlays go with it.
+        _bar.Closed += (_, _) => { ToggleOverlay<MouseHighlightOverlay>(false); ToggleOverlay<KeystrokeDisplayOverlay>(false); };
 
         // The first 8 hex characters of a fresh GUID keep concurrent sessions from sharing one
         // audio temp path.
@@ -189,13 +192,16 @@ internal sealed class RecordingSession : IDisposable
         {
             // Stopping the recorder and muxing run on a worker thread so the UI thread is not
             // blocked while the file is finalized; muxing must wait for Stop so the video file is
-            // complete.
+            // complete. Without ffmpeg the recorder wrote a GIF instead, which takes no sound.
+            string? written = null;
             await Task.Run(() =>
             {
                 _videoRecorder.Stop();
-                VideoMuxer.MuxAudio(_outputPath, micSegments, sysPath, _logger);
+                written = _videoRecorder.WrittenPath;
+                if (written == _outputPath)
+                    VideoMuxer.MuxAudio(_outputPath, micSegments, sysPath, _logger);
             });
-            return _outputPath;
+            return written is not null && File.Exists(written) ? written : null;
         }
 
         return null;
@@ -218,18 +224,18 @@ internal sealed class RecordingSession : IDisposable
         RecordingCompleted?.Invoke(path, duration);
     }
 
-    private void Discard()
+    private async void Discard()
     {
         _audio.Stop();
         _camera?.Stop();
         _videoRecorder?.Stop();
-        // Not awaited: the GIF is allowed to finish in the background, and the delete below may
-        // run before it is written.
-        _gifRecorder?.StopAndSaveAsync();
+        // Awaited, so the GIF is written before the delete below removes it.
+        var gifPath = _gifRecorder is null ? null : await _gifRecorder.StopAndSaveAsync();
         _bar.Close();
         Application.Current?.Dispatcher.Invoke(() => { _cameraBubble?.Close(); _borderWindow?.Close(); _borderWindow = null; });
-        // Delete the partial capture.
-        try { if (File.Exists(_outputPath)) File.Delete(_outputPath); } catch { }
+        // Delete the partial capture, and the GIF the video fallback wrote in its place.
+        foreach (var path in new[] { _outputPath, gifPath, _videoRecorder?.WrittenPath })
+            try { if (path is not null && File.Exists(path)) File.Delete(path); } catch { }
     }
 
     public void Dispose()
