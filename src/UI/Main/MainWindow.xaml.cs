@@ -41,6 +41,15 @@ public partial class MainWindow : Window
         _clock.Tick += (_, _) => TimerText.Text = tracking.ElapsedFormatted;
         _clock.Start();
         ShowSection();
+        var screenshots = (Application.Current as MelbeNor.App.CaldafenApp)?.GetRequiredService<MelbeNor.UI.Screenshot.ScreenshotViewModel>();
+        if (screenshots is not null) screenshots.OpenAnnotation += OpenAnnotation;
+    }
+
+    /// <summary>Opens a capture in the annotation editor, with the Screenshot section behind it.</summary>
+    private void OpenAnnotation(MelbeNor.Capture.CaptureRecord record)
+    {
+        ViewModel.ActiveSection = "screenshot";
+        MelbeNor.UI.Annotation.AnnotationEditorWindow.OpenCapture(record);
     }
 
     internal MainWindowViewModel ViewModel { get; }
