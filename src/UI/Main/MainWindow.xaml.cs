@@ -121,6 +121,7 @@ public partial class MainWindow : Window
         "about" => new About.AboutView(),
         "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
         "sop" => new MelbeNor.UI.Sop.SopView(),
+        "record" => new MelbeNor.UI.Record.RecordView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
