@@ -524,7 +524,7 @@ internal sealed class TrayHostedService : IHostedService, IDisposable
                 return;
             try
             {
-                var meta = await _tourStore.CreateFromPushDirAsync(pushPath);
+                var meta = await _tourStore.CreateFromPushDirAsync(pushPath, personalDataCheckPending: true);
                 // The tour has been imported, so drop the push folder now
                 // rather than leaking it.
                 try { if (Directory.Exists(pushPath)) Directory.Delete(pushPath, recursive: true); }
