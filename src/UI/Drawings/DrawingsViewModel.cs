@@ -114,9 +114,6 @@ internal sealed partial class DrawingsViewModel(
             Projects.Clear();
             foreach (var p in projects) Projects.Add(p);
 
-            // Refresh every other pinned project's offline copy too, not just the one we're about to open.
-            // Runs in the background so it doesn't hold up loading the project they actually want.
-            RefreshOtherPinnedProjectsAsync();
             var remembered = settings.DrawingsLastProjectId();
             // Prefers the current selection, then the remembered project, then the first in the
             // list.
@@ -128,6 +125,11 @@ internal sealed partial class DrawingsViewModel(
             // exactly once.
             if (target is not null && target.Id == SelectedProject?.Id) await LoadSetAsync();
             else SelectedProject = target;
+
+            // Refresh every other pinned project's offline copy too, not just the one being opened,
+            // which is selected by now and so left to LoadSetAsync.
+            // Runs in the background so it doesn't hold up loading the project they actually want.
+            RefreshOtherPinnedProjectsAsync();
 
             // An empty project list leaves no selection, so this replaces the "choose a project"
             // text.
