@@ -107,6 +107,8 @@ public partial class MainWindow : Window
     private static UIElement CreateSectionView(string key) => key switch
     {
         "placeholder" => new FeaturePlaceholderView(),
+        "report" => new UI.Report.DailyReportView(),
+        "drawings" => new UI.Drawings.DrawingsView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
