@@ -32,10 +32,22 @@ public sealed class StandIn : IAsyncLifetime
         await _app.StartAsync();
     }
 
+    /// <summary>Takes the server off the network, as when the connection is lost; the files stay.</summary>
+    public Task StopAsync() => _app!.StopAsync();
+
     public async Task DisposeAsync()
     {
         if (_app is not null) await _app.DisposeAsync();
         Data.Dispose();
+    }
+
+    /// <summary>A tour store whose workspaces and .foxtour files lie in this server's data folder.</summary>
+    internal TourLocalStore Tours(ISettingsStore settings)
+    {
+        Environment.SetEnvironmentVariable("CALDAFEN_TOURS_ROOT", Data["tours"]);
+        Environment.SetEnvironmentVariable("CALDAFEN_SOPS_ROOT", Data["sops"]);
+        Directory.CreateDirectory(Data["sops"]);
+        return new TourLocalStore(settings, NullLogger<TourLocalStore>.Instance);
     }
 
     /// <summary>
