@@ -122,6 +122,8 @@ public partial class MainWindow : Window
         "screenshot" => new MelbeNor.UI.Screenshot.ScreenshotView(),
         "sop" => new MelbeNor.UI.Sop.SopView(),
         "record" => new MelbeNor.UI.Record.RecordView(),
+        "report" => new UI.Report.DailyReportView(),
+        "drawings" => new UI.Drawings.DrawingsView(),
         _ => new System.Windows.Controls.TextBlock { Text = key, Margin = new Thickness(24) },
     };
 }
