@@ -526,14 +526,17 @@ internal sealed class GuiNmBridge : IDisposable
     // ------------------------------------------------------------------
     private async Task ListenLoopAsync(CancellationToken ct)
     {
+        NamedPipeServerStream? next = null;
         while (!ct.IsCancellationRequested)
         {
             try
             {
                 // A new server instance is created for each connection, with
                 // MaxAllowedServerInstances, so several clients and long-lived event sinks can be
-                // connected at the same time.
-                var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                // connected at the same time. The next instance is made before this one connects,
+                // so the pipe never closes between two connections and drops a waiting client.
+                var server = next ?? NewServer();
+                next = NewServer();
                 try { await server.WaitForConnectionAsync(ct); }
                 catch { server.Dispose(); throw; }   // a listener stopped while waiting must not keep the pipe
                 // The client is handled off the loop so the next server instance is listening
@@ -548,7 +551,11 @@ internal sealed class GuiNmBridge : IDisposable
                 await Task.Delay(500, ct);
             }
         }
+        next?.Dispose();
     }
+
+    private static NamedPipeServerStream NewServer()
+        => new(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     /// <summary>
     /// Each connection carries exactly one request frame, and at most one reply, before it is
