@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         {
             if (e.PropertyName is nameof(MainWindowViewModel.ActiveSection)
                 or nameof(MainWindowViewModel.IsLoginShown) or nameof(MainWindowViewModel.IsLoggedIn))
-                ShowSection();
+                Dispatcher.Invoke(ShowSection); // the login state can change on the pipe's thread
         };
         _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); Toast.Visibility = Visibility.Collapsed; };
         _clock.Tick += (_, _) => TimerText.Text = tracking.ElapsedFormatted;
