@@ -37,6 +37,12 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
     /// </summary>
     public string CaptureStatusText => IsCountingDown ? "Waiting…" : "Capturing…";
 
+    /// <summary>A capture that ends, cancelled or not, shows the main window again if it hid it.</summary>
+    partial void OnIsCapturingChanged(bool value)
+    {
+        if (!value) MainWindowOutOfCapture.Restore();
+    }
+
     /// <summary>
     /// Raised when an MRU / card / capture hud item needs the annotation window opened. The main window subscribes
     /// and switches the active mode before opening the window.
@@ -121,6 +127,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             // Pick which screen FIRST — the monitor stays put, so this needs no countdown.
             var monitor = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => MonitorPickerWindow.Pick("Select the monitor you want to capture"));
             // Returning here still runs finally, so IsCapturing is cleared on cancel.
@@ -152,6 +159,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             // Countdown first, then the region picker takes the capture.
             await RunScreenshotCountdownAsync();
 
@@ -178,6 +186,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             await RunScreenshotCountdownAsync();
 
             var cap = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => RegionSelectorWindow.PickForCaptureWithImage());
@@ -202,6 +211,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             // The timer never runs shorter than 5 seconds. A setting of 3 gives 5, and a setting
             // of 12 gives 12.
             int seconds = Math.Max(5, _settings.GetInt("shot.countdown", 0));
@@ -233,6 +243,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             var cap = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => RegionSelectorWindow.PickForCaptureWithImage());
             if (cap is null) return;
             // The silent path uses the same format rule as FinishCaptureAsync but skips OCR, AI
@@ -280,6 +291,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
             IsCapturing = true;
             try
             {
+                await MainWindowOutOfCapture.HideAsync();
                 await RunScreenshotCountdownAsync();
 
                 var result = await System.Windows.Application.Current.Dispatcher.InvokeAsync(
@@ -310,6 +322,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             var w = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => WindowPickerWindow.Pick("Select the window you want to capture"));
             if (w is null) return;
             // Let the picker window finish its visual dismissal BEFORE the countdown starts, otherwise the click-through picker can still be
@@ -340,6 +353,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         IsCapturing = true;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             var app = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => ApplicationPickerWindow.Pick("Select the application you want to capture"));
             if (app is null) return;                          // application picker cancelled → abort before any capture work
             // finish the picker's visual dismissal BEFORE the countdown starts, so the chosen app is unobscured while it counts down
@@ -366,6 +380,8 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
     /// </summary>
     private async Task FinishCaptureAsync(CaptureResult result, string label, bool forceEditor = false)
     {
+        // The screen is read: the main window comes back before the HUD or editor opens over it.
+        MainWindowOutOfCapture.Restore();
         // Only a setting equal to "jpg" (in any letter case) produces JPEG. Any other value,
         // including a missing one, saves as PNG.
         string fmt = (_settings.GetString("shot.format", "PNG") ?? "PNG").ToLowerInvariant() == "jpg" ? "jpg" : "png";

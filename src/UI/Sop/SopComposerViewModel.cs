@@ -580,6 +580,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         CaptureResult? captured = null;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             switch (mode)
             {
                 case CaptureMode.Area:
@@ -606,6 +607,10 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         {
             _logger.LogError(ex, "SOP add screenshot capture failed");
             return;
+        }
+        finally
+        {
+            MainWindowOutOfCapture.Restore();
         }
         // A cancelled picker yields null and adds nothing.
         if (captured is null) return;
@@ -662,6 +667,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         CaptureResult? captured = null;
         try
         {
+            await MainWindowOutOfCapture.HideAsync();
             switch (mode)
             {
                 case CaptureMode.Area:
@@ -685,6 +691,10 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         {
             _logger.LogError(ex, "SOP replace screenshot capture failed");
             return;
+        }
+        finally
+        {
+            MainWindowOutOfCapture.Restore();
         }
         if (captured is null) return;
         await ReplaceShotImageAsync(shot, EncodePng(captured.Image));
