@@ -97,12 +97,19 @@ internal sealed class TourLocalStore : ITourLocalStore
             })
             .ToList();
 
+        // Steps that came as text alone go under one shot: the composer shows it as a card that can
+        // take a screenshot, and an upload sends the steps shot by shot.
+        var shots = new List<TourShot>();
+        if (steps.Count > 0) shots.Add(new TourShot());
+        foreach (var step in steps) step.ShotId = shots[0].Id;
+
         var metadata = new TourLocalMetadata
         {
             Id = id,
             Name = payload.TourName ?? defaultName,
             Url = steps.FirstOrDefault(s => !string.IsNullOrEmpty(s.StepUrl))?.StepUrl ?? string.Empty,
             Steps = steps,
+            Shots = shots,
             OdooTourId = (payload.TourId is null or <= 0) ? null : payload.TourId,
             CreatedAt = DateTimeOffset.UtcNow,
             LastModifiedAt = DateTimeOffset.UtcNow,

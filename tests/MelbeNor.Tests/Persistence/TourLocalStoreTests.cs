@@ -31,6 +31,8 @@ public sealed class TourLocalStoreTests : IDisposable
             Steps = [new TourExportStep { DisplayType = "step", Content = "Click", StepUrl = "https://o/web#a" }],
         });
 
+        // The steps came as text alone; they still go up with the tour.
+        Assert.Equal(["Click"], (await _store.BuildCreateRequestAsync(meta.Id)).Steps.Select(s => s.Content));
         meta.Summary = "How to invoice";
         await _store.UpdateMetadataAsync(meta.Id, meta);
         await _store.MarkUploadedAsync(meta.Id, 41);
