@@ -362,6 +362,9 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         else if (meta.Steps.Count > 0)
         {
             var first = new SopScreenshotVm { Index = 1, Label = "Screenshot 1" };
+            // The card becomes the steps' shot, so it can take a screenshot and the steps stay with
+            // it when saved, reopened and uploaded.
+            meta.Shots.Add(new TourShot { Id = first.ShotId });
             int stepCounter = 1;
             foreach (var ls in meta.Steps)
             {
@@ -371,7 +374,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
                     Text = StripHtml(ls.Content),
                     Html = ls.Content ?? string.Empty,
                     Position = ls.Position,
-                    ShotId = ls.ShotId,
+                    ShotId = first.ShotId,
                     Trigger = ls.Trigger,
                     IsFragile = ls.Fragile,
                     IsInModal = ls.InModal,
