@@ -172,10 +172,12 @@ sealed class CaldafenAuthService
         // SetState runs before the key is saved, so subscribers see the flow as finished while the
         // credentials are still being written.
         SetState(false, null);
-        _credentials.SaveApiKey(result.ApiKey);
-        _settings.ServerUrl = result.ServerUrl;
+        // The key and then the server URL go last: the change that completes the login finds the
+        // database and user name already stored for the session's listeners.
         _settings.Database = result.Db;
         _settings.ConnectedUserName = result.UserName;
+        _credentials.SaveApiKey(result.ApiKey);
+        _settings.ServerUrl = result.ServerUrl;
         _logger.LogInformation("Auth callback handled successfully for user {User}", result.UserName);
     }
 

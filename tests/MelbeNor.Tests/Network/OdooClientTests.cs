@@ -1,4 +1,6 @@
 using System.Text.Json.Nodes;
+using MelbeNor.Core;
+using MelbeNor.Core.Auth;
 using MelbeNor.Dcr;
 using MelbeNor.Drawings;
 using MelbeNor.Network;
@@ -24,6 +26,28 @@ public sealed class OdooClientTests(StandIn server) : IClassFixture<StandIn>
         var result = await client.ExchangeAuthCodeAsync(server.Url + "/", "odoo", code2, "right-verifier-right-verifier-right-verifier");
         Assert.Equal((server.Url, "odoo", "Ana Demo"), (result.ServerUrl, result.Db, result.UserName));
         Assert.False(string.IsNullOrEmpty(result.ApiKey));
+    }
+
+    [Fact]
+    public async Task The_sign_in_callback_logs_in_with_the_database_and_user_name_already_stored()
+    {
+        var settings = new SettingsStore(server.Data["callback.json"]);
+        var credentials = new MemoryCredentials();
+        var api = new OdooApiClient(settings, credentials, NullLogger<OdooApiClient>.Instance);
+        var auth = new CaldafenAuthService(api, credentials, settings, NullLogger<CaldafenAuthService>.Instance);
+        var session = new AuthSession(settings, credentials, new TrackingState());
+        string? seen = null;
+        session.Changed += () => seen = $"{session.IsLoggedIn} {settings.Database} {settings.ConnectedUserName}";
+        // What BeginLogin keeps before it opens the browser.
+        const string verifier = "callback-verifier-callback-verifier-callback";
+        settings.Set("auth.pkce.state", "s");
+        settings.Set("auth.pkce.verifier", verifier);
+        settings.Set("auth.pkce.odooUrl", server.Url);
+        var code = await server.BrowserSignInAsync(verifier);
+
+        await auth.HandleCallbackAsync($"caldafen-desktop://auth-callback?code={Uri.EscapeDataString(code)}&state=s&db=odoo");
+
+        Assert.Equal("True odoo Ana Demo", seen);
     }
 
     [Fact]
