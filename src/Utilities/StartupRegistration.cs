@@ -20,12 +20,13 @@ internal static class StartupRegistration
 
     /// <summary>
     /// Picks the mechanism by package identity and blocks until the packaged request has finished.
+    /// The packaged calls run on the pool, as the caller is the UI thread the awaits would return to.
     /// </summary>
     internal static void Apply(bool enable)
     {
         if (IsPackaged())
         {
-            ApplyPackagedAsync(enable).GetAwaiter().GetResult();
+            Task.Run(() => ApplyPackagedAsync(enable)).GetAwaiter().GetResult();
         }
         else
         {
@@ -37,7 +38,7 @@ internal static class StartupRegistration
     {
         if (IsPackaged())
         {
-            return IsEnabledPackagedAsync().GetAwaiter().GetResult();
+            return Task.Run(IsEnabledPackagedAsync).GetAwaiter().GetResult();
         }
         return IsEnabledRegistry();
     }
