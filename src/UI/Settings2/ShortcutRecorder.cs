@@ -252,14 +252,16 @@ internal sealed class ShortcutRecorder : StackPanel
         handler = Handler;
         // handledEventsToo lets the window-level handler still see keys that a focused child has
         // already marked handled. Nothing is attached if the control is not in a window.
-        Window.GetWindow(this)?.AddHandler(UIElement.KeyDownEvent, handler, handledEventsToo: true);
+        var window = Window.GetWindow(this);
+        window?.AddHandler(UIElement.KeyDownEvent, handler, handledEventsToo: true);
 
-        // If the control unloads mid-recording, the key handler is detached, but _listening stays
-        // true and global hotkeys stay suspended.
+        // If the control unloads mid-recording (it is out of the window by then, so the window is
+        // the one kept above), the key handler is detached and the global hotkeys come back.
         RoutedEventHandler? onUnloaded = null;
         onUnloaded = (_, _) =>
         {
-            Window.GetWindow(this)?.RemoveHandler(UIElement.KeyDownEvent, handler);
+            window?.RemoveHandler(UIElement.KeyDownEvent, handler);
+            if (_listening) { _listening = false; HotkeyManager?.ResumeAfterRecording(); }
             Unloaded -= onUnloaded;
         };
         Unloaded += onUnloaded;
