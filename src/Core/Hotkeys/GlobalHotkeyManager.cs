@@ -104,7 +104,8 @@ internal sealed class GlobalHotkeyManager : IDisposable
         // The defaults match HotkeyActionMeta's default combos, where 0x30 is "0" in
         // TryParseCombo's table. A default key of 0 means the action stays unbound unless a
         // setting supplies a combo.
-        RegisterFromSettings("sc.All In One", MOD_CTRL | MOD_SHIFT, 0x30, () => AllInOne?.Invoke());
+        // An action nothing is set for takes no combo from other programs (Alt+S among them).
+        if (AllInOne is not null) RegisterFromSettings("sc.All In One", MOD_CTRL | MOD_SHIFT, 0x30, () => AllInOne?.Invoke());
         RegisterFromSettings("sc.Toggle Desktop Icons", 0, 0, () => ToggleDesktopIcons?.Invoke());
         RegisterFromSettings("sc.Restore Last Capture", 0, 0, () => RestoreLastCapture?.Invoke());
         RegisterFromSettings("sc.Self Timer", 0, 0, () => SelfTimer?.Invoke());
@@ -118,7 +119,7 @@ internal sealed class GlobalHotkeyManager : IDisposable
         RegisterFromSettings("sc.Record Region", MOD_CTRL | MOD_SHIFT, 0x35, () => RecordRegion?.Invoke());
         RegisterFromSettings("sc.Record Application", 0, 0, () => RecordApp?.Invoke());
         RegisterFromSettings("sc.Stop Recording", 0, 0, () => StopRecording?.Invoke());
-        RegisterFromSettings("sc.Add Screenshot", MOD_ALT, 0x53, () => AddScreenshotToSop?.Invoke());
+        if (AddScreenshotToSop is not null) RegisterFromSettings("sc.Add Screenshot", MOD_ALT, 0x53, () => AddScreenshotToSop?.Invoke());
     }
 
     private void RegisterFromSettings(string key, uint defaultMod, uint defaultVk, Action handler)
@@ -128,8 +129,10 @@ internal sealed class GlobalHotkeyManager : IDisposable
         if (_hwndSource == null) return;
 
         var combo = _settings.GetString(key, null);
+        // Cleared in Settings (stored ""): the action stays unbound, as the Settings page shows.
+        if (combo == "") return;
         uint mod = defaultMod, vk = defaultVk;
-        // An empty or unparseable setting falls back to the default combo.
+        // An unparseable setting falls back to the default combo.
         if (!string.IsNullOrEmpty(combo) && TryParseCombo(combo, out var pm, out var pv))
         { mod = pm; vk = pv; }
 
