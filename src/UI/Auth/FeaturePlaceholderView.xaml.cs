@@ -52,6 +52,7 @@ public partial class FeaturePlaceholderView : UserControl
         "record" => "Record",
         "sop" => "SOP",
         "drawings" => "Drawings",
+        "report" => "Daily report",
         "settings" => "Settings",
         _ => "Screenshot",
     };
@@ -61,6 +62,7 @@ public partial class FeaturePlaceholderView : UserControl
         "record" => "Log in to record your screen, a window or a region — with audio, camera and live captions.",
         "sop" => "Log in to create standard operating procedures and save them to Caldafen.",
         "drawings" => "Log in to browse your project's current drawing set and keep it available offline.",
+        "report" => "Log in to write your daily report and send it to Caldafen.",
         "settings" => "Log in to change your Caldafen Desktop settings.",
         _ => "Log in to take screenshots with Caldafen Desktop, annotate them and keep them in one gallery.",
     };
