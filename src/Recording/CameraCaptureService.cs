@@ -186,13 +186,14 @@ internal sealed class CameraCaptureService : IDisposable
             h = _h;
         }
         // Windows Media Capture BGRA8 frames are top-down, matching GDI's
-        // PixelFormat.Format32bppArgb layout, so a straight Copy reconstructs
-        // the bitmap.
+        // 32bpp layout, so a straight Copy reconstructs the bitmap. The fourth
+        // byte is read as padding (Format32bppRgb): some cameras leave it at 0,
+        // which as alpha would composite an invisible camera.
         var bmp = new System.Drawing.Bitmap(w, h,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            System.Drawing.Imaging.PixelFormat.Format32bppRgb);
         var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h),
             System.Drawing.Imaging.ImageLockMode.WriteOnly,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            System.Drawing.Imaging.PixelFormat.Format32bppRgb);
         try
         {
             // For 32bpp the stride equals w×4, so both sizes match. Example: 640×480 gives

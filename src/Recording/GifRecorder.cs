@@ -99,7 +99,7 @@ internal sealed class GifRecorder : IDisposable
                 var memDC = NativeMethods.CreateCompatibleDC(hdc);
                 var hBmp = NativeMethods.CreateCompatibleBitmap(hdc, w, h);
                 var old = NativeMethods.SelectObject(memDC, hBmp);
-                NativeMethods.BitBlt(memDC, 0, 0, w, h, hdc, x, y, 0x00CC0020); // SRCCOPY
+                NativeMethods.BitBlt(memDC, 0, 0, w, h, hdc, x, y, 0x40CC0020); // SRCCOPY | CAPTUREBLT: layered windows, the overlays among them
                 // The bitmap is selected back out before GetDIBits reads it, because GDI requires
                 // the bitmap not to be selected into a DC for that call.
                 NativeMethods.SelectObject(memDC, old);
@@ -117,8 +117,9 @@ internal sealed class GifRecorder : IDisposable
                 NativeMethods.GetDIBits(hdc, hBmp, 0, (uint)h, pixels, ref bi, 0);
                 NativeMethods.DeleteObject(hBmp);
 
+                // GDI leaves the fourth byte unset, so it is padding (Bgr32), not alpha.
                 var frame = System.Windows.Media.Imaging.BitmapSource.Create(
-                    w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, w * 4);
+                    w, h, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, pixels, w * 4);
                 // Freezing lets EncodeGif use the frame from another thread.
                 frame.Freeze();
                 return frame;

@@ -168,7 +168,7 @@ internal sealed class VideoRecorder : IDisposable
                 // The bitmap must be deselected from the memory DC before GetDIBits reads it.
                 var old   = NativeMethods.SelectObject(memDC, hBmp);
 
-                NativeMethods.BitBlt(memDC, 0, 0, w, h, src, rx, ry, 0x00CC0020); // SRCCOPY
+                NativeMethods.BitBlt(memDC, 0, 0, w, h, src, rx, ry, 0x40CC0020); // SRCCOPY | CAPTUREBLT: layered windows, the overlays among them
 
                 NativeMethods.SelectObject(memDC, old);
                 NativeMethods.DeleteDC(memDC);
