@@ -14,6 +14,7 @@ internal sealed class AudioCapture : IDisposable
     private WasapiCapture? _micCapture;
     private WasapiLoopbackCapture? _sysCapture;
     private WaveFileWriter? _sysWriter;
+    private WasapiOut? _silence;
     private string? _sysPath;
     private int _micBufferCount;
     private string? _dir;
@@ -23,6 +24,8 @@ internal sealed class AudioCapture : IDisposable
     /// </summary>
     private volatile bool _micMuted;
     private volatile bool _sysMuted;
+    /// <summary>While the video is paused no buffer is written, so the sound keeps its place.</summary>
+    private volatile bool _paused;
 
     /// <summary>Microphone devices are finalized in timeline order. Each segment has its own
     /// completion event so stopping one microphone does not race the next one.</summary>
@@ -132,6 +135,7 @@ internal sealed class AudioCapture : IDisposable
 
             _micCapture.DataAvailable += (_, e) =>
             {
+                if (_paused) return;
                 if (_micMuted)
                 {
                     // Mute = write silence for this segment.
@@ -180,6 +184,7 @@ internal sealed class AudioCapture : IDisposable
             _sysWriter = new WaveFileWriter(_sysPath, _sysCapture.WaveFormat);
             _sysCapture.DataAvailable += (_, e) =>
             {
+                if (_paused) return;
                 // The null-conditional is needed because Stop nulls _sysWriter while buffers may
                 // still arrive.
                 if (_sysMuted)
@@ -188,6 +193,11 @@ internal sealed class AudioCapture : IDisposable
                     _sysWriter?.Write(e.Buffer, 0, e.BytesRecorded);
             };
             _sysCapture.StartRecording();
+            // Loopback hands over nothing while nothing plays, which would drop the quiet spans and
+            // put later sound too early; playing silence keeps it delivering at the clock's pace.
+            _silence = new WasapiOut();
+            _silence.Init(new SilenceProvider(_sysCapture.WaveFormat));
+            _silence.Play();
         }
         catch (Exception ex)
         {
@@ -223,6 +233,9 @@ internal sealed class AudioCapture : IDisposable
         }
         _sysMuted = true;
     }
+
+    /// <summary>Pauses or resumes both tracks with the video.</summary>
+    internal void SetPaused(bool paused) => _paused = paused;
 
     /// <summary>Normalized RMS (0–1) of an interleaved PCM buffer. 16-bit int and 32-bit float
     /// only — other formats read as silence.</summary>
@@ -279,6 +292,8 @@ internal sealed class AudioCapture : IDisposable
         }
         // Loopback is not waited on; the writer is disposed and nulled right away.
         _sysCapture?.StopRecording();
+        _silence?.Dispose();
+        _silence = null;
         _sysWriter?.Dispose();
         _sysWriter = null;
         // Returns a copy, so later changes to the list do not affect the caller.

@@ -67,9 +67,9 @@ internal sealed class RecordingSession : IDisposable
 
         _bar.StopRequested += () => _ = StopAndOpenAsync();
         _bar.DiscardRequested += Discard;
-        // Only the video recorder pauses; for a GIF recording this toggle has no effect on
-        // capture.
-        _bar.PauseToggled += paused => { if (paused) _videoRecorder?.Pause(); else _videoRecorder?.Resume(); };
+        // The video recorder and the sound pause; for a GIF recording this toggle has no effect
+        // on capture.
+        _bar.PauseToggled += paused => { _audio.SetPaused(paused); if (paused) _videoRecorder?.Pause(); else _videoRecorder?.Resume(); };
         _audio.MicLevelChanged += level => _videoRecorder?.RaiseMicLevel(level);
         if (_videoRecorder is not null) _videoRecorder.MicLevelChanged += _bar.SetMicLevel;
         _bar.MicToggled += on => _audio.SetMic(on);
@@ -177,8 +177,9 @@ internal sealed class RecordingSession : IDisposable
     internal async Task<string?> StopAsync()
     {
         // Audio is stopped first so its segment list and system track are final before being muxed
-        // into the video.
-        var (micSegments, sysPath) = _audio.Stop();
+        // into the video. Stop waits for each microphone's RecordingStopped, which NAudio posts to
+        // this (UI) thread, so it runs on a worker while this thread stays free to deliver them.
+        var (micSegments, sysPath) = await Task.Run(() => _audio.Stop());
         _camera?.Stop();
         _bar.Close();
         Application.Current?.Dispatcher.Invoke(() => { _cameraBubble?.Close(); _borderWindow?.Close(); _borderWindow = null; });
@@ -226,7 +227,7 @@ internal sealed class RecordingSession : IDisposable
 
     private async void Discard()
     {
-        _audio.Stop();
+        await Task.Run(() => _audio.Stop());
         _camera?.Stop();
         _videoRecorder?.Stop();
         // Awaited, so the GIF is written before the delete below removes it.
