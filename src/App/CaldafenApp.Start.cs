@@ -51,13 +51,19 @@ public partial class CaldafenApp
     }
 
     /// <summary>
-    /// The sign-in callback completes the login through CaldafenAuthService; any other link is a
-    /// connect link to a server. Both reach the tray through its pipe.
+    /// The sign-in callback completes the login through CaldafenAuthService; the settings link
+    /// opens the Settings section; any other link is a connect link to a server. All reach the
+    /// tray through its pipe.
     /// </summary>
     private static Func<Task> LinkHandOff(string link)
-        => Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Host.Equals("auth-callback", StringComparison.OrdinalIgnoreCase)
-            ? () => GuiNmBridge.SendAuthCallbackAsync(link)
-            : () => GuiNmBridge.SendConnectAsync(link);
+    {
+        var host = Uri.TryCreate(link, UriKind.Absolute, out var uri) ? uri.Host : "";
+        if (host.Equals("auth-callback", StringComparison.OrdinalIgnoreCase))
+            return () => GuiNmBridge.SendAuthCallbackAsync(link);
+        if (host.Equals("settings", StringComparison.OrdinalIgnoreCase))
+            return () => GuiNmBridge.SendOpenWindowAsync("settings");
+        return () => GuiNmBridge.SendConnectAsync(link);
+    }
 
     /// <summary>
     /// Started by the browser: no window, no mutex and no host (SyncEngine would start); the
