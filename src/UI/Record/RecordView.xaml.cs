@@ -39,9 +39,10 @@ public partial class RecordView : UserControl
 
     /// <summary>
     /// Starts a recording: "screen" records a whole screen (the only one, or the one the user
-    /// picks), "region" a part the user drags. It reads the format, sound, camera, device and frame
-    /// rate settings; the gallery shows the file once it is saved. The tray, the toolbar and the
-    /// hotkeys call it; while a recording runs, it does nothing.
+    /// picks), "region" a part the user drags, "window" the window of the application the user
+    /// picks. It reads the format, sound, camera, device and frame rate settings; the gallery shows
+    /// the file once it is saved. The tray, the toolbar and the hotkeys call it; while a recording
+    /// runs, it does nothing.
     /// </summary>
     public static void RequestRecord(string mode)
     {
@@ -60,7 +61,7 @@ public partial class RecordView : UserControl
             // video shows it.
             if (main is not null) main.WindowState = WindowState.Minimized;
             await Task.Delay(250);
-            var picked = mode == "region" ? PickRegion() : PickScreen();
+            var picked = mode switch { "region" => PickRegion(), "window" => PickWindow(), _ => PickScreen() };
             if (picked is not { Width: > 0, Height: > 0 } region)
             {
                 main?.ShowAndActivate();
@@ -96,6 +97,12 @@ public partial class RecordView : UserControl
         }
     }
 
+    /// <summary>Stops the running recording, as its control bar's stop does; nothing when none runs.</summary>
+    public static void StopRecording()
+    {
+        if (_session?.IsRecording == true) _session.RequestStop();
+    }
+
     /// <summary>The whole of the only screen, or of the one picked, in screen pixels.</summary>
     private static Rect? PickScreen()
     {
@@ -107,6 +114,10 @@ public partial class RecordView : UserControl
     /// <summary>The region dragged over the desktop, in screen pixels; null when cancelled.</summary>
     private static Rect? PickRegion() =>
         RegionSelectorWindow.PickForCaptureWithImage() is null ? null : RegionSelectorWindow.LastRegion;
+
+    /// <summary>The bounds of the front window of the application picked; null when cancelled.</summary>
+    private static Rect? PickWindow() =>
+        ApplicationPickerWindow.Pick("Select the application to record")?.Bounds;
 
     /// <summary>The file is saved (and trimmed, if the user did): the gallery shows it.</summary>
     private static void OnCompleted(CaldafenApp app, RecordingSession session)

@@ -22,7 +22,10 @@ public partial class SopView : UserControl
 {
     private readonly SopViewModel? _vm;
     private readonly SopComposerView _composerView = new();
-    private SopComposerViewModel? _composer;
+    private static SopComposerViewModel? _composer;
+
+    /// <summary>The SOP open in the composer, for the Add Screenshot to SOP hotkey; null while none is.</summary>
+    internal static SopComposerViewModel? OpenComposer => _composer;
 
     public SopView()
     {

@@ -402,6 +402,15 @@ internal sealed class TrayHostedService : IHostedService, IDisposable
         hotkeys.ToggleDesktopIcons = Gated(DesktopIcons.Toggle);
         hotkeys.RecordScreen = Gated(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("screen"); });
         hotkeys.RecordRegion = Gated(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("region"); });
+        hotkeys.RecordApp = Gated(() => { ShowMainWindow("record"); MelbeNor.UI.Record.RecordView.RequestRecord("window"); });
+        hotkeys.StopRecording = MelbeNor.UI.Record.RecordView.StopRecording;
+        hotkeys.RestoreLastCapture = Gated(screenshotVm.OpenMostRecentCapture);
+        // Nothing when no SOP is open in the composer.
+        hotkeys.AddScreenshotToSop = () =>
+        {
+            if (MelbeNor.UI.Sop.SopView.OpenComposer is { } composer && _auth.EnsureLoggedIn(AuthReason.Capture))
+                _ = composer.AddScreenshotFromCaptureAsync(MelbeNor.UI.Sop.SopComposerViewModel.CaptureMode.Area);
+        };
         hotkeys.Attach(_mainWindow);
     }
 
