@@ -110,6 +110,8 @@ public sealed class SettingsView : UserControl
         page.Children.Add(Toggle(vm, nameof(vm.LaunchAtLogin), "Start Caldafen Desktop when I sign in to Windows"));
         page.Children.Add(Toggle(vm, nameof(vm.MenuBarIcon), "Show the icon in the notification area"));
         page.Children.Add(Toggle(vm, nameof(vm.QuickAccessToolbarShown), "Show the Quick Access Toolbar"));
+        page.Children.Add(Toggle(vm, nameof(vm.CaptureOcr), "Use the text recognised in a screenshot as its description"));
+        page.Children.Add(Toggle(vm, nameof(vm.AiDescriptions), "Let the server describe a screenshot that has no text"));
 
         page.Children.Add(Heading("Shortcuts"));
         page.Children.Add(Hint("Click a shortcut to record a new one; × clears it."));
@@ -123,6 +125,7 @@ public sealed class SettingsView : UserControl
 
         page.Children.Add(Heading("Privacy"));
         page.Children.Add(Toggle(vm, nameof(vm.CrashReports), "Send crash reports (names and paths of this computer are removed)"));
+        page.Children.Add(Toggle(vm, nameof(vm.SopHidePersonalData), "Hide personal data in SOP screenshots and check them before they are uploaded or exported"));
         page.Children.Add(Permission("Camera", WindowsPermissions.Camera));
         page.Children.Add(Permission("Microphone", WindowsPermissions.Microphone));
 

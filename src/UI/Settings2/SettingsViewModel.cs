@@ -58,6 +58,27 @@ internal sealed class SettingsViewModel
         }
     }
 
+    /// <summary>A capture's recognised text becomes its description.</summary>
+    public bool CaptureOcr
+    {
+        get => Settings.GetBool(SettingsKeys.CaptureOcrEnabled);
+        set => Settings.Set(SettingsKeys.CaptureOcrEnabled, value);
+    }
+
+    /// <summary>The server drafts a caption for a capture whose text gave none.</summary>
+    public bool AiDescriptions
+    {
+        get => Settings.AiDescriptionsEnabled();
+        set => Settings.Set(SettingsKeys.AiDescriptionsEnabled, value);
+    }
+
+    /// <summary>Personal data is covered in SOP screenshots and checked before they leave the PC.</summary>
+    public bool SopHidePersonalData
+    {
+        get => Settings.SopPersonalDataCheckActive();
+        set => Settings.Set(SettingsKeys.SopHidePersonalData, value);
+    }
+
     public bool CrashReports
     {
         get => Settings.GetBool(SettingsKeys.CrashReportsEnabled);
