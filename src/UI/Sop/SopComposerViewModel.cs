@@ -745,14 +745,15 @@ internal sealed partial class SopComposerViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Stores pending edits, then runs the personal-data check on the shots still waiting for it
-    /// and takes over the metadata it saved, so the next autosave does not put the waiting marks
-    /// back. The checked shots' cached documents are dropped: the check rewrote their annotations.
+    /// Stores the composer (a card that is only in memory included), then runs the personal-data
+    /// check on the shots still waiting for it and takes over the metadata it saved, so the next
+    /// autosave does not put the waiting marks back. The checked shots' cached documents are
+    /// dropped: the check rewrote their annotations.
     /// </summary>
     private async Task EnsurePersonalDataCheckedAsync()
     {
         if (_loadedMeta is null || _redactor is null) return;
-        if (HasUnsavedChanges) await AutosaveAsync();
+        await AutosaveAsync();
         var waiting = _loadedMeta.Shots.Where(s => s.PersonalDataCheckPending || s.PersonalDataNotChecked)
                                        .Select(s => s.Id).ToList();
         var checkedMeta = await _redactor.EnsureCheckedAsync(_store, _loadedMeta.Id);
