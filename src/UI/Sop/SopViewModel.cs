@@ -49,12 +49,6 @@ internal sealed partial class SopViewModel : ObservableObject
 
     partial void OnActiveFilterChanged(SopFilter value) => ApplyFilter();
 
-    /// <summary>Narrows the list to the SOPs whose name holds this text.</summary>
-    [ObservableProperty]
-    private string _searchText = string.Empty;
-
-    partial void OnSearchTextChanged(string value) => ApplyFilter();
-
     [ObservableProperty]
     private ObservableCollection<FilterItemVm> _filterCategories = new();
 
@@ -215,10 +209,6 @@ internal sealed partial class SopViewModel : ObservableObject
 
         if (selectedTagNames.Count > 0)
             filtered = filtered.Where(c => c.Meta.Tags?.Any(t => selectedTagNames.Contains(t.Name)) == true);
-
-        var query = SearchText.Trim();
-        if (query.Length > 0)
-            filtered = filtered.Where(c => c.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
 
         var result = filtered.ToList();
         Sops = new ObservableCollection<SopCardVm>(result);
