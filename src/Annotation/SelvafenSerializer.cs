@@ -19,6 +19,7 @@ public sealed class SelvafenSerializer
         // The package is built in a sibling temp file and moved over the target only after the zip
         // is disposed. If a write fails partway, the existing file at path is left as it was.
         string tmp = path + ".tmp";
+        File.Delete(tmp);
         using (var zip = ZipFile.Open(tmp, ZipArchiveMode.Create))
         {
             // base.png
