@@ -247,7 +247,7 @@ internal sealed class GlobalHotkeyManager : IDisposable
         if (_disposed) return;
         _disposed = true;
         UnregisterAll();
-        // Disposing the source also drops the WndProc hook added in Attach.
-        _hwndSource?.Dispose();
+        // Removing the hook drops the WndProc added in Attach; the window keeps its own source.
+        _hwndSource?.RemoveHook(WndProc);
     }
 }

@@ -230,6 +230,6 @@ internal sealed class GlobalHotkeyManager : IDisposable
         if (_disposed) return;
         _disposed = true;
         UnregisterAll();
-        _hwndSource?.Dispose();
+        _hwndSource?.RemoveHook(WndProc);
     }
 }
