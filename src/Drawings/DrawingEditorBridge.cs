@@ -245,8 +245,8 @@ internal static class DrawingEditorBridge
     {
         var parts = urlPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
         // Empty segments vanish in Split, so "a//b" reads as "a/b"; any dot-leading segment, which
-        // covers "." and "..", or a backslash returns null.
-        if (parts.Length == 0 || parts.Any(p => p is ".." or "." || p.StartsWith('.') || p.Contains('\\')))
+        // covers "." and "..", a backslash or a rooted segment such as a drive returns null.
+        if (parts.Length == 0 || parts.Any(p => p is ".." or "." || p.StartsWith('.') || p.Contains('\\') || Path.IsPathRooted(p)))
             return null;
         // Joined from the checked segments only.
         var file = Path.Combine([root, .. parts]);
