@@ -660,16 +660,15 @@ internal sealed class MarkupOutbox
             {
                 // The server's version is kept as it is; mine becomes a copy of the markup queued
                 // under a new uuid, attached to the sheet it belongs on now.
-                MarkupDecision copyAs = op.State == MarkupOpState.Conflict ? MarkupDecision.KeepServer : MarkupDecision.KeepMine;
                 if (mine is null || op.Kind == MarkupOpKind.Delete)
-                    return Decide(seq, copyAs); // nothing of mine left to copy
+                    return Decide(seq, MarkupDecision.KeepServer); // nothing of mine left to copy
 
-                // The private Decide is called directly because the lock is already held.
-                Decide(seq, copyAs);
                 // A superseded op's copy goes to the sheet the server now names. Any other op's
                 // copy stays on its own sheet.
                 int? target = op.State == MarkupOpState.Superseded ? op.Server?.CurrentSheetRevisionId : op.SheetRevisionId;
                 if (target is not int sheet) return null;
+                // The private Decide is called directly because the lock is already held.
+                Decide(seq, MarkupDecision.KeepServer);
 
                 string copyUuid = Guid.NewGuid().ToString();
                 JsonObject copy = MarkupOutboxRules.Clean(mine, copyUuid);
@@ -746,7 +745,7 @@ internal sealed class MarkupOutbox
         int moved = 0;
         // The first superseded op is re-read after every decision, since a retarget also removes
         // later ops on the same markup.
-        while (OpsOf().FirstOrDefault(o => o.State == MarkupOpState.Superseded) is { } op)
+        while (OpsOf().FirstOrDefault(o => o.State == MarkupOpState.Superseded && o.Server?.CurrentSheetRevisionId is not null) is { } op)
         {
             Decide(op.Seq, MarkupDecision.Retarget);
             moved++;

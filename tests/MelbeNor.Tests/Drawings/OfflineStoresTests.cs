@@ -107,4 +107,40 @@ public class MarkupOutboxStoreTests
         Assert.Empty(new JsonFileMarkupOutboxStore(path).AllOps());
         Assert.Equal("red", (string)new JsonFileMarkupOutboxStore(path).Markup(9, "m1")!.Object["color"]!);
     }
+
+    /// <summary>A server that calls the sheet of "v" voided, with no current revision, and refuses "r".</summary>
+    private sealed class RefusingServer : IMarkupTransport
+    {
+        public Task<MarkupHttpResult> PushAsync(int sheet, JsonObject body, CancellationToken ct = default)
+        {
+            var results = new JsonArray();
+            foreach (var op in body["ops"]!.AsArray())
+                results.Add((string)op!["uuid"]! == "v"
+                    ? new JsonObject { ["uuid"] = "v", ["status"] = "superseded", ["reason"] = "voided" }
+                    : new JsonObject { ["uuid"] = (string)op["uuid"]!, ["status"] = "invalid", ["message"] = "no" });
+            return Task.FromResult(new MarkupHttpResult(200, new JsonObject { ["results"] = results }));
+        }
+
+        public Task<MarkupHttpResult> PullAsync(int sheet, string? since, CancellationToken ct = default) =>
+            Task.FromResult(new MarkupHttpResult(200, new JsonObject { ["markups"] = new JsonArray(), ["deleted"] = new JsonArray() }));
+    }
+
+    [Fact]
+    public async Task A_voided_sheet_leaves_moving_all_at_rest_and_a_refused_markup_saved_as_a_copy_leaves_the_list()
+    {
+        using var dir = new TempDir();
+        var store = new JsonFileMarkupOutboxStore(dir["markups.json"]);
+        var outbox = new MarkupOutbox(store, new RefusingServer(), "test", store.DeviceId());
+        await outbox.RecordAsync(9, [new EditorMarkupOp(MarkupOpKind.Update, "v", new JsonObject { ["color"] = "red" }),
+                                     new EditorMarkupOp(MarkupOpKind.Update, "r", new JsonObject { ["color"] = "blue" })]);
+        await outbox.PushAsync(9);
+
+        Assert.Equal(0, await Task.Run(outbox.RetargetAllAsync).WaitAsync(TimeSpan.FromSeconds(5)));
+
+        var refused = Assert.Single(await outbox.NeedsDecisionAsync(), o => o.Uuid == "r");
+        var copy = await outbox.DecideAsync(refused.Seq, MarkupDecision.SaveAsCopy);
+
+        Assert.Equal("v", Assert.Single(await outbox.NeedsDecisionAsync()).Uuid);
+        Assert.Contains(await outbox.OpsAsync(9), o => o.Uuid == copy && o.State == MarkupOpState.Pending);
+    }
 }
