@@ -55,6 +55,9 @@ internal sealed class GuiNmBridge : IDisposable
     // Long-lived subscribers that receive pushed events (scrollUp, scrollDown, ...)
     private readonly List<NamedPipeServerStream> _eventSinks = new();
     private readonly object _sinkLock = new();
+    // Serialises frame writes so that concurrent pushes never interleave a
+    // length header and body on the same sink.
+    private readonly SemaphoreSlim _pushGate = new(1, 1);
 
     public GuiNmBridge(ILogger<GuiNmBridge> logger) => _logger = logger;
 
@@ -136,7 +139,9 @@ internal sealed class GuiNmBridge : IDisposable
             {
                 // This passes CancellationToken.None, so a push is not cut short by shutdown. It
                 // ends only when the write completes or fails.
-                await SendRawAsync(s, json, CancellationToken.None);
+                await _pushGate.WaitAsync();
+                try { await SendRawAsync(s, json, CancellationToken.None); }
+                finally { _pushGate.Release(); }
                 delivered++;
             }
             catch

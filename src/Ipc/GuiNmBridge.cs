@@ -67,6 +67,9 @@ internal sealed class GuiNmBridge : IDisposable
     // event-push happen on different threads.
     private readonly List<NamedPipeServerStream> _eventSinks = new();
     private readonly object _sinkLock = new();
+    // Serialises frame writes so that concurrent pushes never interleave a
+    // length header and body on the same sink.
+    private readonly SemaphoreSlim _pushGate = new(1, 1);
 
     public GuiNmBridge(ILogger<GuiNmBridge> logger)
     {
@@ -179,7 +182,9 @@ internal sealed class GuiNmBridge : IDisposable
         {
             try
             {
-                await SendRawAsync(sink, json, CancellationToken.None);
+                await _pushGate.WaitAsync();
+                try { await SendRawAsync(sink, json, CancellationToken.None); }
+                finally { _pushGate.Release(); }
                 delivered++;
             }
             catch
