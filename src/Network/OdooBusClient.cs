@@ -95,9 +95,9 @@ internal sealed class OdooBusClient : IDisposable
             _logger.LogInformation(
                 "bus subscribe channel={Channel} (total={Total})",
                 channelId, _watched.Count);
-            // A null loop means no connection is running or it was torn down; only then does a new
-            // loop start.
-            startNeeded = _loop is null;
+            // A null or finished loop means no connection is running or it was torn down; only
+            // then does a new loop start.
+            startNeeded = _loop is null || _loop.IsCompleted;
         }
         finally
         {

@@ -171,6 +171,27 @@ public sealed class NativeMessagingHostTests(StandIn server) : IClassFixture<Sta
     }
 
     [Fact]
+    public async Task A_bus_that_could_not_read_the_server_address_connects_once_it_is_set_right()
+    {
+        var connection = await server.SignInAsync();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", server.Data.Path);
+        var states = new List<OdooBusEvent>();
+        using var bus = new OdooBusClient(connection.Settings, connection.Api, NullLogger.Instance,
+            e => { lock (states) if (e.Kind == BusEventKind.BusState) states.Add(e); return Task.CompletedTask; });
+
+        connection.Settings.ServerUrl = "not a url";
+        await bus.SubscribeAsync(5);
+        // The loop ends right after it tells that it is not connected.
+        for (var i = 0; i < 100 && states.Count == 0; i++) await Task.Delay(50);
+        await Task.Delay(100);
+        connection.Settings.ServerUrl = server.Url;
+        await bus.SubscribeAsync(6);
+        for (var i = 0; i < 100 && !states.Any(e => e.Connected); i++) await Task.Delay(50);
+
+        Assert.Equal([false, true], states.Select(e => e.Connected));
+    }
+
+    [Fact]
     public async Task A_second_instance_hands_files_windows_links_and_sign_in_callbacks_to_the_tray()
     {
         var got = new List<string>();
