@@ -147,7 +147,7 @@ internal sealed class TourLocalStore : ITourLocalStore
         if (push is null) throw new InvalidOperationException("Empty push metadata.json");
 
         foreach (var ps in push.Steps)
-            if (!IsValidShotId(ps.ShotId))
+            if (ps.DisplayType != "line_section" && !IsValidShotId(ps.ShotId))
                 throw new InvalidOperationException($"Invalid shotId '{ps.ShotId}'");
 
         var sourceOriginals = Path.Combine(pushDir, "originals");
@@ -733,7 +733,8 @@ internal sealed class TourLocalStore : ITourLocalStore
         var sopsRoot = SopsRoot;
         var candidate = Path.Combine(sopsRoot, $"{sanitized}.foxtour");
         var suffix = 2;
-        while (File.Exists(candidate))
+        // The tour's own file is not taken, so a numbered name it already has is kept.
+        while (File.Exists(candidate) && candidate != existing)
         {
             candidate = Path.Combine(sopsRoot, $"{sanitized} {suffix}.foxtour");
             suffix++;

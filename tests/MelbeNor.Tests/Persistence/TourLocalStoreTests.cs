@@ -52,7 +52,7 @@ public sealed class TourLocalStoreTests : IDisposable
         // The shape the browser host writes (camelCase, the extension's step objects).
         File.WriteAllText(Path.Combine(push, "metadata.json"), """
             {"pushId":"p1","url":"https://o/web","name":"Quotes","summary":"","description":"",
-             "steps":[{"shotId":"h1","displayType":"line_section","content":"Start"},
+             "steps":[{"displayType":"line_section","content":"Start"},
                       {"shotId":"s00","displayType":"step","content":"Open quotes","stepUrl":"https://o/web#q","markerX":20},
                       {"shotId":"s00","displayType":"step","content":"New"}]}
             """);
@@ -81,6 +81,18 @@ public sealed class TourLocalStoreTests : IDisposable
         var request = await _store.BuildCreateRequestAsync(imported.Id, forCreate: true);
         Assert.Equal(["line_section", "step", "step"], request.Steps.Select(s => s.DisplayType));
         Assert.Equal(Convert.ToBase64String([1, 2, 3]), request.Steps[1].ScreenshotB64);
+    }
+
+    [Fact]
+    public async Task A_second_sop_of_the_same_name_keeps_its_numbered_file_when_saved_again()
+    {
+        await _store.CreateAsync(new TourExportPayload { SessionUuid = "a", TourName = "Pay", Steps = [] });
+        var second = await _store.CreateAsync(new TourExportPayload { SessionUuid = "b", TourName = "Pay", Steps = [] });
+
+        await _store.UpdateMetadataAsync(second.Id, second);
+
+        Assert.Equal("Pay 2.foxtour", Path.GetFileName(await _store.GetCanonicalFilePathAsync(second.Id)));
+        Assert.Equal(2, Directory.GetFiles(_dir["sops"], "*.foxtour").Length);
     }
 
     [Fact]
