@@ -59,7 +59,7 @@ internal sealed class AudioCapture : IDisposable
         if (IsRecording) return;
         _dir = outputDir;
         _mono = mono;
-        _micDeviceId = micDeviceId;
+        _micDeviceId = micDeviceId ?? _micDeviceId;
         Directory.CreateDirectory(outputDir);
         if (recordMic) OpenMic(muteMic);
         if (recordSystem) OpenSystem(muteSystem);
@@ -296,8 +296,16 @@ internal sealed class AudioCapture : IDisposable
         _silence = null;
         _sysWriter?.Dispose();
         _sysWriter = null;
+        _sysCapture?.Dispose();
+        _sysCapture = null;
+        var sysPath = _sysPath;
+        _sysPath = null;
         // Returns a copy, so later changes to the list do not affect the caller.
-        return (_micSegments.ToList(), _sysPath);
+        var micSegments = _micSegments.ToList();
+        _micSegments.Clear();
+        foreach (var ev in _micSegmentsFinished) ev.Dispose();
+        _micSegmentsFinished.Clear();
+        return (micSegments, sysPath);
     }
 
     public void Dispose()
