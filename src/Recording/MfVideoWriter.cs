@@ -107,10 +107,13 @@ internal sealed class MfVideoWriter : IDisposable
             }
             catch (Exception ex)
             {
-                _logger.LogDebug(ex, "ffmpeg write error at frame {I}", frameIndex);
+                _logger.LogWarning(ex, "ffmpeg write error at frame {I} — falling back to GIF", frameIndex);
+                _usingFfmpeg = false;
+                try { _ffmpegStdin.Close(); } catch { /* pipe already broken */ }
+                _ffmpegStdin = null;
             }
         }
-        else
+        if (!_usingFfmpeg)
         {
             // GIF fallback — フレームファイルを書き出し後に Close で GIF を構築
             try
