@@ -405,7 +405,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         // write runs off the UI thread.
         var rec = await Task.Run(() => _store.SaveRawCapture(result.Image, label, fmt, description));
         if (_settings.GetBool("general.copyToClipboard", true))
-            System.Windows.Application.Current.Dispatcher.Invoke(() => Clipboard.SetImage(result.Image));
+            System.Windows.Application.Current.Dispatcher.Invoke(() => CopyImageToClipboard(result.Image));
 
         if (_settings.GetBool("general.captureSound", true)) PlayCaptureSound();
         Refresh();
