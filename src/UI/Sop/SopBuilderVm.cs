@@ -10,7 +10,7 @@ internal sealed partial class SopScreenshotVm : ObservableObject
 {
     public string ShotId { get; init; } = Guid.NewGuid().ToString();
 
-    public ObservableCollection<SopStepVm> Steps { get; init; } = [];
+    public ObservableCollection<SopStepVm> Steps { get; } = [];
 
     public SopScreenshotVm()
     {
