@@ -122,6 +122,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
     internal void MoveSelectedStepToShot(SopScreenshotVm targetShot)
     {
         if (SelectedStep is null) return;
+        if (targetShot.IsSection) return;
         var step = SelectedStep;
         // The owning shot is found by scanning, because a step's ShotId can be stale until it is
         // reassigned below.
