@@ -48,7 +48,7 @@ internal sealed class AnnotationRenderer
 
         // Crop is applied after flattening, so elements that extend past the crop edge are simply
         // cut off.
-        return EncodeTopng(visual, pw, ph, RealCrop(doc), offsetX, offsetY, scale);
+        return EncodeToPng(visual, pw, ph, RealCrop(doc), offsetX, offsetY, scale);
     }
 
     // Renders the document plus numbered markers whose positions are given in percent of the image.
@@ -68,8 +68,8 @@ internal sealed class AnnotationRenderer
 
             // Markers: always flattened into the image as real pixels.
             double r = markerRadius;
-            var strokeBrush = new SolidColorBrush(markerColor);
-            strokeBrush.Freeze();
+            var markerBrush = new SolidColorBrush(markerColor);
+            markerBrush.Freeze();
             Typeface markerFont = new(MelbeNor.UI.AppFonts.Brand, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             var textBrush = Brushes.White;
 
@@ -80,12 +80,12 @@ internal sealed class AnnotationRenderer
                 // radius and the 14-unit label size are in pixels and are not scaled.
                 double cx = m.X / 100.0 * pw;
                 double cy = m.Y / 100.0 * ph;
-                dc.DrawEllipse(strokeBrush, null, new Point(cx, cy), r, r);
+                dc.DrawEllipse(markerBrush, null, new Point(cx, cy), r, r);
                 FormattedText label = new(m.Number.ToString(), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, markerFont, 14, textBrush, 96);
                 dc.DrawText(label, new Point(cx - label.Width / 2, cy - label.Height / 2));
             }
         }
-        return EncodeTopng(visual, pw, ph, RealCrop(doc), offsetX, offsetY, scale);
+        return EncodeToPng(visual, pw, ph, RealCrop(doc), offsetX, offsetY, scale);
     }
 
     /// <summary>
@@ -256,10 +256,10 @@ internal sealed class AnnotationRenderer
             case StepElement s:
                 // The circle is 24 design units across (radius 12) and the number is 11 design
                 // units tall, so both scale with the image.
-                double radius = 24.0 * scale;
+                double diameter = 24.0 * scale;
                 double sx = Mx(s.X);
                 double sy = My(s.Y);
-                dc.DrawEllipse(brush, null, new Point(sx, sy), radius / 2, radius / 2);
+                dc.DrawEllipse(brush, null, new Point(sx, sy), diameter / 2, diameter / 2);
                 Typeface stepTypeface = new(MelbeNor.UI.AppFonts.Brand, FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal);
                 FormattedText num = new(s.Number.ToString(), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, stepTypeface, 11.0 * scale, Brushes.White, 96);
                 dc.DrawText(num, new Point(sx - num.Width / 2, sy - num.Height / 2));
@@ -281,11 +281,11 @@ internal sealed class AnnotationRenderer
                     var rect = new Rect(cx1, cy1, cw2, ch2);
                     var target = new Point(targetX, targetY);
                     // The tail starts at the box edge toward the target and ends in a head at the target.
-                    var tailDir = CalloutGeometry.TailAnchor(rect, target);
+                    var tailAnchor = CalloutGeometry.TailAnchor(rect, target);
                     var tailPen = new Pen(brush, cw) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                     tailPen.Freeze();
-                    dc.DrawLine(tailPen, tailDir, target);
-                    dc.DrawGeometry(null, ArrowheadPen(brush, cw), BuildArrowhead(targetX, targetY, tailDir.X, tailDir.Y, cw));
+                    dc.DrawLine(tailPen, tailAnchor, target);
+                    dc.DrawGeometry(null, ArrowheadPen(brush, cw), BuildArrowhead(targetX, targetY, tailAnchor.X, tailAnchor.Y, cw));
                 }
 
                 // Draw the box: near-opaque white fill with an outline.
@@ -323,11 +323,11 @@ internal sealed class AnnotationRenderer
 
                     var fRect = new Rect(fcx1, fcy1, fcw2, fch2);
                     var fTarget = new Point(frTX, frTY);
-                    var fTailDir = CalloutGeometry.TailAnchor(fRect, fTarget);
+                    var fTailAnchor = CalloutGeometry.TailAnchor(fRect, fTarget);
                     var fTailPen = new Pen(brush, fcw) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
                     fTailPen.Freeze();
-                    dc.DrawLine(fTailPen, fTailDir, fTarget);
-                    dc.DrawGeometry(null, ArrowheadPen(brush, fcw), BuildArrowhead(frTX, frTY, fTailDir.X, fTailDir.Y, fcw));
+                    dc.DrawLine(fTailPen, fTailAnchor, fTarget);
+                    dc.DrawGeometry(null, ArrowheadPen(brush, fcw), BuildArrowhead(frTX, frTY, fTailAnchor.X, fTailAnchor.Y, fcw));
                 }
                 dc.DrawRoundedRectangle(brush, null, new Rect(fcx1, fcy1, fcw2, fch2), 3, 3);
                 if (!string.IsNullOrEmpty(fc.Text))
@@ -388,8 +388,8 @@ internal sealed class AnnotationRenderer
         {
             // Highlighter: open polyline through the points.
             var figure = new PathFigure { StartPoint = new Point(Mx(pts[0].X), My(pts[0].Y)) };
-            for (int count = 1; count < pts.Count; count++)
-                figure.Segments.Add(new LineSegment(new Point(Mx(pts[count].X), My(pts[count].Y)), isStroked: true));
+            for (int i = 1; i < pts.Count; i++)
+                figure.Segments.Add(new LineSegment(new Point(Mx(pts[i].X), My(pts[i].Y)), isStroked: true));
 
             figure.IsClosed = false;
             geo.Figures.Add(figure);
@@ -446,7 +446,7 @@ internal sealed class AnnotationRenderer
     }
 
     /// <summary>Encodes the flattened visual to PNG bytes, cropped to the active crop rect if any (via <see cref="CroppedBitmap"/>).</summary>
-    private static byte[] EncodeTopng(DrawingVisual visual, int pixelWidth, int pixelHeight, CropRect? crop, double offsetX, double offsetY, double scale)
+    private static byte[] EncodeToPng(DrawingVisual visual, int pixelWidth, int pixelHeight, CropRect? crop, double offsetX, double offsetY, double scale)
     {
         // RenderTargetBitmap only supports PixelFormats.Pbgra32; the alpha channel survives into the PNG.
         var rtb = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96, PixelFormats.Pbgra32);

@@ -10,7 +10,7 @@ internal sealed class ApplicationPickerVm
     public string Prompt       { get; }
     public List<AppTileVm> Applications { get; }
 
-    public ApplicationPickerVm(string p, List<AppTileVm> apps) { Prompt = p; Applications = apps; }
+    public ApplicationPickerVm(string prompt, List<AppTileVm> apps) { Prompt = prompt; Applications = apps; }
 }
 
 internal sealed class AppTileVm

@@ -258,7 +258,7 @@ internal sealed class CaptureStore
     {
         try
         {
-            var (meta, isAnn) = _serializer.LoadHeader(path);
+            var (meta, itemCount) = _serializer.LoadHeader(path);
             // Without metadata, the creation time is used with a zero offset.
             var created  = meta?.CapturedAt ?? new DateTimeOffset(File.GetCreationTimeUtc(path));
             string fmt   = meta?.Format ?? "png";
@@ -272,7 +272,7 @@ internal sealed class CaptureStore
                 Format      = fmt,
                 PixelWidth  = meta?.PixelWidth ?? 0,
                 PixelHeight = meta?.PixelHeight ?? 0,
-                IsAnnotated = isAnn > 0,
+                IsAnnotated = itemCount > 0,
                 Description = meta?.Description
             };
         }

@@ -967,7 +967,7 @@ internal sealed class NativeMessagingHost
         var steps = msg["steps"] as JsonArray ?? new JsonArray();
         var meta = msg["tourMeta"];
 
-        var meta2 = new JsonObject
+        var pushMetadata = new JsonObject
         {
             ["pushId"]      = pushId,
             ["url"]         = msg["startUrl"]?.GetValue<string>() ?? string.Empty,
@@ -985,7 +985,7 @@ internal sealed class NativeMessagingHost
             // a half-written metadata.json. If the write fails, it is logged and the push is still
             // forwarded.
             var tmp = metaPath + ".tmp";
-            await File.WriteAllTextAsync(tmp, meta2.ToJsonString(), ct);
+            await File.WriteAllTextAsync(tmp, pushMetadata.ToJsonString(), ct);
             File.Move(tmp, metaPath, overwrite: true);
         }
         catch (Exception ex)

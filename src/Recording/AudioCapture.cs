@@ -39,7 +39,7 @@ internal sealed class AudioCapture : IDisposable
     internal bool IsRecording { get; private set; }
 
     /// <summary>Returns the stable timeline clock used to timestamp mic segment changes. Provided by
-    /// <see cref="SessionRecorder"/>; if null, segments start at 0.</summary>
+    /// <see cref="MelbeNor.UI.Record.RecordingSession"/>; if null, segments start at 0.</summary>
     internal Func<double>? TimelineSecondsProvider { get; set; }
 
     /// <summary>RMS level of the most recent microphone buffer (≈ once per 4 buffers, in [0,1]).

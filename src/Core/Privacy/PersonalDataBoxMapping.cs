@@ -8,7 +8,7 @@ internal static class PersonalDataBoxMapping
     public const double CanvasWidth = 1000;
     public const double CanvasHeight = 625;
 
-    public static (double X, double Y, double W, double H) ToCanvasUnits(PiiRect px, int pixelWidth, int pixelHeight)
+    public static (double X, double Y, double Right, double Bottom) ToCanvasUnits(PiiRect px, int pixelWidth, int pixelHeight)
     {
         // A zero or negative image size yields an empty box instead of dividing by zero.
         if (pixelWidth <= 0 || pixelHeight <= 0)

@@ -116,13 +116,13 @@ public partial class InlineRichTextEditorControl : UserControl
         var selection = Editor.Selection;
         if (selection.IsEmpty) return;
 
-        var BiggerValue = selection.GetPropertyValue(TextElement.FontSizeProperty);
+        var currentSize = selection.GetPropertyValue(TextElement.FontSizeProperty);
         // A selection of mixed sizes yields no double, so it counts as not a heading and is made
         // one. Any size of 17 or more toggles back to body text.
-        var Bigger = BiggerValue is double size && size >= 17;
+        var isHeading = currentSize is double size && size >= 17;
         // 12.5 matches the editor's FontSize in the XAML; change both together.
-        selection.ApplyPropertyValue(TextElement.FontSizeProperty, Bigger ? 12.5 : 18d);
-        selection.ApplyPropertyValue(TextElement.FontWeightProperty, Bigger ? FontWeights.Normal : FontWeights.Bold);
+        selection.ApplyPropertyValue(TextElement.FontSizeProperty, isHeading ? 12.5 : 18d);
+        selection.ApplyPropertyValue(TextElement.FontWeightProperty, isHeading ? FontWeights.Normal : FontWeights.Bold);
         Editor.Focus();
     }
 
