@@ -148,7 +148,7 @@ internal sealed class AIDescriptionService
                 credentials.SetAnthropicApiKey(null);
 
             if (settings.GetString("anthropic_api_key") is not null)
-                settings.Set("anthropic_api_key", (string?)null);
+                settings.Set("anthropic_api_key", null);
         }
         catch (Exception ex)
         {

@@ -110,8 +110,7 @@ internal sealed class AnnotationRenderer
         // it will drift from the base image on any aspect ratio other than 1000:625.
         double Mx(double canvasCoord) => (canvasCoord - offsetX) * scale;
         double My(double canvasCoord) => (canvasCoord - offsetY) * scale;
-        Color drawColor = el.DrawColor;
-        var brush = new SolidColorBrush(drawColor);
+        var brush = new SolidColorBrush(el.DrawColor);
         brush.Freeze();
 
         switch (el)

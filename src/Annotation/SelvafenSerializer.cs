@@ -40,8 +40,7 @@ public sealed class SelvafenSerializer
             using (var stream = annoEntry.Open())
             using (var writer = new StreamWriter(stream))
             {
-                var dto = ToDto(doc);
-                writer.Write(JsonSerializer.Serialize(dto, SelvafenJsonContext.Default.SelvafenDto));
+                writer.Write(JsonSerializer.Serialize(ToDto(doc), SelvafenJsonContext.Default.SelvafenDto));
             }
 
             // meta.json — optional
@@ -113,8 +112,7 @@ public sealed class SelvafenSerializer
             {
                 using var stream = annoEntry.Open();
                 using var reader = new StreamReader(stream);
-                string json = reader.ReadToEnd();
-                var dto = JsonSerializer.Deserialize(json, SelvafenJsonContext.Default.SelvafenDto);
+                var dto = JsonSerializer.Deserialize(reader.ReadToEnd(), SelvafenJsonContext.Default.SelvafenDto);
                 if (dto != null) snapshot = FromDto(dto);
             }
             catch { /* corrupt anno.json — still returns base image */ }
@@ -176,8 +174,7 @@ public sealed class SelvafenSerializer
 
     public static string SerializeToJson(AnnotationDocument doc)
     {
-        var dto = ToDto(doc);
-        return JsonSerializer.Serialize(dto, SelvafenJsonContext.Default.SelvafenDto);
+        return JsonSerializer.Serialize(ToDto(doc), SelvafenJsonContext.Default.SelvafenDto);
     }
 
     /// <summary>

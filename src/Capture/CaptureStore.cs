@@ -178,8 +178,7 @@ internal sealed class CaptureStore
             var doc = new AnnotationDocument();
             doc.LoadFromSnapshot(snapshot);
 
-            var renderer = new AnnotationRenderer();
-            byte[]? pngBytes = renderer.Render(source, doc);
+            byte[]? pngBytes = new AnnotationRenderer().Render(source, doc);
             if (pngBytes is null) return source;
 
             var ms = new System.IO.MemoryStream(pngBytes);

@@ -28,7 +28,7 @@ internal sealed class ScreenCaptureManager : IScreenCaptureManager, IDisposable
         try
         {
             using var parameters = new EncoderParameters(1);
-            parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+            parameters.Param[0] = new EncoderParameter(Encoder.Quality, Math.Clamp(quality, 1, 100));
             return Capture(ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid), parameters);
         }
         catch (Exception ex) when (ex is ExternalException or PlatformNotSupportedException or TypeInitializationException or DllNotFoundException)

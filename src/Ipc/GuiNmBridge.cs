@@ -318,8 +318,7 @@ internal sealed class GuiNmBridge : IDisposable
             using var cts = new CancellationTokenSource(timeout);
             await client.ConnectAsync(cts.Token);
             await SendRawAsync(client, @"{""type"":""requestCredentials""}", cts.Token);
-            var response = await ReceiveAsync(client, cts.Token);
-            return response;
+            return await ReceiveAsync(client, cts.Token);
         }
         catch (Exception ex)
         {

@@ -620,8 +620,7 @@ internal sealed class NativeMessagingHost
             return;
         }
 
-        var quality = _settings.ScreenshotQuality;
-        var imageBytes = await _capture.CaptureJpegAsync(quality, ct);
+        var imageBytes = await _capture.CaptureJpegAsync(_settings.ScreenshotQuality, ct);
 
         if (imageBytes == null)
         {

@@ -169,8 +169,7 @@ internal sealed class MfVideoWriter : IDisposable
         if (w <= 0 || h <= 0) return;
 
         // The GIF is written next to the requested output with the extension swapped.
-        var outPath = WrittenPath;
-        using var output = new System.IO.FileStream(outPath, FileMode.Create);
+        using var output = new System.IO.FileStream(WrittenPath, FileMode.Create);
         var encoder = new System.Windows.Media.Imaging.GifBitmapEncoder();
         foreach (var f in Directory.GetFiles(_framesDir, "frame_*.raw").OrderBy(f => f))
         {

@@ -485,7 +485,7 @@ internal sealed class AnnotationCanvas : Canvas
             // A shrunk bubble grows back to show its whole text.
             result = result.Select(el => el switch
             {
-                CalloutElement c => (AnnotationElement)FitCallout(c, c.Text, Box(c).Height),
+                CalloutElement c => FitCallout(c, c.Text, Box(c).Height),
                 FilledCalloutElement f => FitCallout(f, f.Text, Box(f).Height),
                 _ => el,
             }).ToList();

@@ -52,10 +52,10 @@ internal sealed partial class RecordViewModel : ObservableObject
             // happens inside the ListCollectionView construction which is otherwise cheap.
             App.CaldafenApp.Current?.Dispatcher.Invoke(() =>
             {
-                // The cast to IList makes ListCollectionView wrap the list directly; a group is
+                // ListCollectionView wraps the list directly; a group is
                 // built for each distinct DateGroup string, so cards with the same label share one
                 // header.
-                var view = new ListCollectionView((System.Collections.IList)records.Select(r => new RecordingCardVm(r)).ToList());
+                var view = new ListCollectionView(records.Select(r => new RecordingCardVm(r)).ToList());
                 view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(RecordingCardVm.DateGroup)));
                 Recordings = view;
                 Total = total;

@@ -397,7 +397,7 @@ internal sealed partial class ScreenshotViewModel : ObservableObject
         {
             // The image is sent to the describer as PNG-encoded bytes, whatever format the file is
             // saved in.
-            try { var png = EncodePngBytes(result.Image); description = await _ai.DescribeAsync(png); }
+            try { description = await _ai.DescribeAsync(EncodePngBytes(result.Image)); }
             catch (Exception ex) { _logger.LogWarning(ex, "AI description failed"); }
         }
 

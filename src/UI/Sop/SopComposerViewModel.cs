@@ -619,8 +619,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         // A cancelled picker yields null and adds nothing.
         if (captured is null) return;
 
-        var png = EncodePng(captured.Image);
-        await InsertNewShotAsync(png);
+        await InsertNewShotAsync(EncodePng(captured.Image));
     }
 
     internal async Task AddScreenshotFromFileAsync()
@@ -802,8 +801,7 @@ internal sealed partial class SopComposerViewModel : ObservableObject
         if (confirm != MessageBoxResult.OK) return;
         foreach (var shot in Screenshots)
         {
-            var removed = shot.Steps.Remove(step);
-            if (removed)
+            if (shot.Steps.Remove(step))
             {
                 RenumberAll();
                 HasUnsavedChanges = true;

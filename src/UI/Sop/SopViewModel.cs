@@ -375,8 +375,7 @@ internal sealed partial class SopViewModel : ObservableObject
         // The "everywhere" option is offered only for a synced card while a server connection is
         // configured.
         var canDeleteEverywhere = card.IsSynced && IsConnected;
-        var prompt = $"Delete \"{card.Name}\" from this device?";
-        var dlg = new DeleteTourConfirmWindow(prompt, canDeleteEverywhere);
+        var dlg = new DeleteTourConfirmWindow($"Delete \"{card.Name}\" from this device?", canDeleteEverywhere);
         if (dlg.ShowDialog() != true || !dlg.Confirmed) return;
 
         // Remote deletion is best-effort: a failure is only logged and the local copy is still
