@@ -95,12 +95,12 @@ internal sealed class AnnotationRenderer
     internal static (double offsetX, double offsetY, double scale) ComputeUniformFit(int pw, int ph)
     {
         // Element geometry maps as px = (designX - offsetX) * scale, and likewise for y.
-        double scale = Math.Max(pw / 1000.0, ph / 625.0);
+        double scale = Math.Max(pw / CanvasUnits.Width, ph / CanvasUnits.Height);
         // Worked example for a 1920x1080 image: scale = max(1.92, 1.728) = 1.92, so offsetX =
         // (1000 - 1000) / 2 = 0 and offsetY = (625 - 562.5) / 2 = 31.25. The image therefore fills
         // the width and is letterboxed by 31.25 design units top and bottom.
-        double offsetX = (1000 - pw / scale) / 2.0; // px-space offset in design units
-        double offsetY = (625 - ph / scale) / 2.0;
+        double offsetX = (CanvasUnits.Width - pw / scale) / 2.0; // px-space offset in design units
+        double offsetY = (CanvasUnits.Height - ph / scale) / 2.0;
         return (offsetX, offsetY, scale);
     }
 
@@ -297,12 +297,12 @@ internal sealed class AnnotationRenderer
                 if (!string.IsNullOrEmpty(c.Text))
                 {
                     Typeface ct = new(MelbeNor.UI.AppFonts.Brand, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-                    FormattedText calloutText = new(c.Text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, ct, 12.0 * scale, Brushes.Black, 96)
+                    FormattedText calloutText = new(c.Text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, ct, CalloutText.FontSize * scale, Brushes.Black, 96)
                     {
-                        MaxTextWidth = Math.Max(1, cw2 - 8 * scale),
+                        MaxTextWidth = Math.Max(1, cw2 - 2 * CalloutText.Padding * scale),
                         TextAlignment = TextAlignment.Left
                     };
-                    dc.DrawText(calloutText, new Point(cx1 + 4 * scale, cy1 + 4 * scale));
+                    dc.DrawText(calloutText, new Point(cx1 + CalloutText.Padding * scale, cy1 + CalloutText.Padding * scale));
                 }
                 break;
 
@@ -332,12 +332,12 @@ internal sealed class AnnotationRenderer
                 if (!string.IsNullOrEmpty(fc.Text))
                 {
                     Typeface fcTypeface = new(MelbeNor.UI.AppFonts.Brand, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-                    FormattedText fcText = new(fc.Text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, fcTypeface, 12.0 * scale, Brushes.White, 96)
+                    FormattedText fcText = new(fc.Text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, fcTypeface, CalloutText.FontSize * scale, Brushes.White, 96)
                     {
-                        MaxTextWidth = Math.Max(1, fcw2 - 8 * scale),
+                        MaxTextWidth = Math.Max(1, fcw2 - 2 * CalloutText.Padding * scale),
                         TextAlignment = TextAlignment.Left
                     };
-                    dc.DrawText(fcText, new Point(fcx1 + 4 * scale, fcy1 + 4 * scale));
+                    dc.DrawText(fcText, new Point(fcx1 + CalloutText.Padding * scale, fcy1 + CalloutText.Padding * scale));
                 }
                 break;
         }

@@ -256,7 +256,7 @@ internal sealed class MarkupOutbox
             {
                 // A sheet put in single mode stays there for the life of this instance. Every
                 // batch for it then holds one op.
-                int limit = _singleMode.Contains(sheet) ? 1 : 500;
+                int limit = _singleMode.Contains(sheet) ? 1 : MarkupOutboxRules.MaxBatch;
                 List<MarkupOp> list = MarkupOutboxRules.SelectBatch(_store.AllOps(), sheet, _now(), limit)
                     .Select(o => o with { State = MarkupOpState.Inflight, Attempts = o.Attempts + 1 }).ToList();
                 _store.PutOps(list);

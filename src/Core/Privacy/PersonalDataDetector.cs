@@ -186,7 +186,7 @@ internal static class PersonalDataDetector
     /// <see cref="PersonalDataMatch.Length"/> in <paramref name="text"/>'s coordinate space. Empty when nothing
     /// matched. A pass that times out, and every pass after it, contributes no matches (see class remarks).
     /// </returns>
-    public static IReadOnlyList<PersonalDataMatch> Detect(string text, int minAccountDigits = 9)
+    public static IReadOnlyList<PersonalDataMatch> Detect(string text, int minAccountDigits = DefaultMinAccountDigits)
     {
         // Null or empty text returns the shared empty array without running any regex.
         if (string.IsNullOrEmpty(text))

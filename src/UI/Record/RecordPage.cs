@@ -47,7 +47,7 @@ internal sealed partial class RecordViewModel : ObservableObject
         {
             // Only the 12 newest records are loaded for the gallery; the total is returned
             // alongside so the count label can exceed the number of cards.
-            var (records, total) = await Task.Run(() => _store.GetLatest(12));
+            var (records, total) = await Task.Run(() => _store.GetLatest(GalleryFormat.PreviewLimit));
             // Marshal to UI thread only for the collection/property assignments. Grouping
             // happens inside the ListCollectionView construction which is otherwise cheap.
             App.CaldafenApp.Current?.Dispatcher.Invoke(() =>
