@@ -230,11 +230,11 @@ internal sealed class OdooBusClient : IDisposable
                         }
                         // Diagnostic: log which cookies the socket will present
                         // for that origin.
-                        var names = jar.GetCookies(jarHost);
+                        var cookies = jar.GetCookies(jarHost);
                         _logger.LogInformation(
                             "bus: {Count} cookie(s) for origin [{Names}], Origin={Origin}",
-                            names.Count,
-                            string.Join(",", names.Select(c => c.Name)),
+                            cookies.Count,
+                            string.Join(",", cookies.Select(c => c.Name)),
                             httpOrigin);
                     }
                 }
@@ -468,10 +468,10 @@ internal sealed class OdooBusClient : IDisposable
             bool watched;
             try
             {
-                var idNode = AsInt(item["id"]);
+                var notificationId = AsInt(item["id"]);
                 // The cursor only ever increases, so a replayed or out-of-order id never moves it
                 // back. It is written here without the gate.
-                if (idNode is int nid && nid > _lastNotificationId)
+                if (notificationId is int nid && nid > _lastNotificationId)
                 {
                     _lastNotificationId = nid;
                 }
