@@ -191,9 +191,9 @@ sealed class CaldafenAuthService
     void ClearPendingLocked()
     {
         _pendingState = _pendingVerifier = _pendingOdooUrl = null;
-        _settings.Set(PkceStateKey, (string)null);
-        _settings.Set(PkceVerifierKey, (string)null);
-        _settings.Set(PkceOdooUrlKey, (string)null);
+        _settings.Set(PkceStateKey, null);
+        _settings.Set(PkceVerifierKey, null);
+        _settings.Set(PkceOdooUrlKey, null);
         _settings.Save();
     }
 

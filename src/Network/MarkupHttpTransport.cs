@@ -61,13 +61,9 @@ internal sealed class MarkupHttpTransport : IMarkupTransport
         // seen on the next request.
         if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(_baseUrl()))
         {
-            var unsignedBody = new JsonObject
-            {
-                ["message"] = "Not signed in"
-            };
             // Status 0 marks a failure with no HTTP response, here because no request was ever
             // sent.
-            return new MarkupHttpResult(0, unsignedBody);
+            return new MarkupHttpResult(0, new JsonObject { ["message"] = "Not signed in" });
         }
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -88,11 +84,7 @@ internal sealed class MarkupHttpTransport : IMarkupTransport
         }
         catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException) && !ct.IsCancellationRequested)
         {
-            var networkErrorBody = new JsonObject
-            {
-                ["message"] = ex.Message
-            };
-            return new MarkupHttpResult(0, networkErrorBody);
+            return new MarkupHttpResult(0, new JsonObject { ["message"] = ex.Message });
         }
     }
 
@@ -120,11 +112,7 @@ internal sealed class MarkupHttpTransport : IMarkupTransport
         // network call.
         if (!path.StartsWith('/') || path.Contains("..") || path.Contains('?'))
         {
-            var badRequestBody = new JsonObject
-            {
-                ["message"] = "Not a drawing API path."
-            };
-            return Task.FromResult(new MarkupHttpResult(400, badRequestBody));
+            return Task.FromResult(new MarkupHttpResult(400, new JsonObject { ["message"] = "Not a drawing API path." }));
         }
         // Ordinal key ordering makes the same dictionary always produce the same URL.
         var qs = query is { Count: > 0 }

@@ -577,8 +577,7 @@ internal sealed class OdooBusClient : IDisposable
             return null;
         }
 
-        var payload = message["payload"];
-        return AsInt(payload?["id"]);
+        return AsInt(message["payload"]?["id"]);
     }
 
     /// <summary>

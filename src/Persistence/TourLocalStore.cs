@@ -173,7 +173,7 @@ internal sealed class TourLocalStore : ITourLocalStore
                     Id = ps.ShotId,
                     KindRaw = ps.DisplayType == "native" ? "native" : "browser",
                     Url = ps.StepUrl ?? string.Empty,
-                    Label = ($"{ShotLabel(ps.StepUrl, ps.Content)}" is { Length: > 0 } l)
+                    Label = (ShotLabel(ps.StepUrl, ps.Content) is { Length: > 0 } l)
                         ? l : $"Screenshot {shotCounter}",
                     HasOriginal = hasOriginal,
                     PersonalDataCheckPending = personalDataCheckPending && hasOriginal,
@@ -296,9 +296,7 @@ internal sealed class TourLocalStore : ITourLocalStore
         if (!Directory.Exists(sopsRoot))
             return result;
 
-        var foxtourFiles = Directory.EnumerateFiles(sopsRoot, "*.foxtour", SearchOption.TopDirectoryOnly);
-
-        foreach (var file in foxtourFiles)
+        foreach (var file in Directory.EnumerateFiles(sopsRoot, "*.foxtour", SearchOption.TopDirectoryOnly))
         {
             var meta = await TryReadMetadataFromFoxtourAsync(file);
             if (meta is null || !IsValidTourId(meta.Id))
@@ -587,8 +585,7 @@ internal sealed class TourLocalStore : ITourLocalStore
     public string? GetShotImagePath(string tourId, string shotId)
     {
         if (!IsValidShotId(shotId)) return null;
-        var originalsDir = Path.Combine(WorkspaceDir(tourId), "originals");
-        var p = Path.Combine(originalsDir, shotId + ".png");
+        var p = Path.Combine(WorkspaceDir(tourId), "originals", shotId + ".png");
         return File.Exists(p) ? p : null;
     }
 
