@@ -18,7 +18,7 @@ namespace MelbeNor.Network
         string SessionLocalId, string OccurredAt,
         string CapturedFor, string ImageB64);
 
-    // ─── Session 0.3: activity + screenshots ───
+    // ─── Activity + screenshots ───
 
     internal class ActivityBulkRequest
     {

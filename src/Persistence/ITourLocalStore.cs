@@ -5,7 +5,7 @@ using MelbeNor.Network;
 namespace MelbeNor.Persistence;
 
 /// <summary>
-/// SOP Recorder MR5 — local persistence for recorded tours. Every created
+/// SOP Recorder — local persistence for recorded tours. Every created
 /// tour is written to disk before any upload attempt so the user never loses
 /// work and can retry an offline upload later.
 ///
@@ -27,7 +27,7 @@ internal interface ITourLocalStore
         bool personalDataCheckPending = false);
 
     /// <summary>
-    /// Commit 13 (Kontrakt 4): create a tour store from already-loaded
+    /// Create a tour store from already-loaded
     /// metadata + PNG byte arrays. Use when the caller has explicitly
     /// selected which shots to include (the IN TOUR / NOT INCLUDED
     /// picker); the metadata.Shots list must already reflect the user's
@@ -62,7 +62,7 @@ internal interface ITourLocalStore
     Task<string?> LoadAnnotationStateAsync(string tourId, string shotId);
 
     /// <summary>
-    /// A-S2.2 (2026-05-27): save a composited (highlights + annotations)
+    /// Save a composited (highlights + annotations)
     /// PNG for the per-tour, per-shot override the wizard's Reports →
     /// SOP page picker reads when substituting the picked source image.
     /// Persisted at Shots/report/&lt;shot-id&gt;.png. Null bytes remove
@@ -78,7 +78,7 @@ internal interface ITourLocalStore
     /// exports/ scratch). Caller must ensure the parent dir exists.
     /// </summary>
     /// <remarks>
-    /// Commit 23: surfaced as "Export as .foxtour" in Workflows tab.
+    /// Surfaced as "Export as .foxtour" in Workflows tab.
     /// </remarks>
     Task ExportAsFoxTourAsync(string tourId, string destPath);
 
@@ -88,7 +88,7 @@ internal interface ITourLocalStore
     /// returned metadata is ready for the caller to save / display.
     /// </summary>
     /// <remarks>
-    /// Commit 23: surfaced as "Import from .foxtour..." in Workflows tab.
+    /// Surfaced as "Import from .foxtour..." in Workflows tab.
     /// </remarks>
     Task<TourLocalMetadata?> ImportFoxTourAsync(string foxtourPath);
 
@@ -107,7 +107,7 @@ internal interface ITourLocalStore
     /// <summary>
     /// Path on disk to the active (annotated-fallback-original) image for this
     /// shot, or <see langword="null"/> when no candidate file exists.
-    /// Commit 8 — used by the editor to pin shot thumbnails to disk before
+    /// Used by the editor to pin shot thumbnails to disk before
     /// <see cref="SopCaptureManager.ClearTempSession"/> wipes the session.
     /// </summary>
     string? GetShotImagePath(string tourId, string shotId);
@@ -122,17 +122,17 @@ internal interface ITourLocalStore
     byte[]? GetShotThumbnailBytes(string tourId, string shotId);
 
     /// <summary>
-    /// Commit 8 pulse: ensure Tours/&lt;tourId&gt;/annotated/ has a working
+    /// Ensure Tours/&lt;tourId&gt;/annotated/ has a working
     /// (mutable) copy of every shot image. The original lives at
     /// original/&lt;id&gt;.png and never gets annotated; the working copy
-    /// drives shows, exports, and shell extensions after MR5 Commit 7's
+    /// drives shows, exports, and shell extensions after the
     /// asymmetric SaveAnnotatedAsync transition removed the .original→.annotated
     /// rename. Skipped per-shot when the annotated copy is already in place.
     /// </summary>
     Task EnsureWorkspaceReadyAsync(string tourId);
 
     /// <summary>
-    /// Pulse F (.foxtour v4.1): saves the tour workspace to
+    /// Saves the tour workspace (.foxtour v4.1) to
     /// %LOCALAPPDATA%/Caldafen/SoftCaptureSuite/foxtour-pending/&lt;id&gt;.foxtour.
     /// </summary>
     /// <param name="tourId">Metadata tour ID.</param>

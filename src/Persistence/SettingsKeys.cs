@@ -67,7 +67,7 @@ internal static class SettingsKeys
     // Recording
     public const string RecordingDefaultFormat = "recording_default_format"; // "mp4" | "gif"
     public const string RecordingMicEnabled = "recording_mic_enabled";
-    public const string RecordingSystemAudio = "recording_system_audio_enabled"; // PR14: backend namespace
+    public const string RecordingSystemAudio = "recording_system_audio_enabled"; // backend namespace
     public const string RecordingShowCameraBubble = "recording_show_camera_bubble";
     public const string RecordingCameraDeviceId = "recording_camera_device_id";
     public const string RecordingMicDeviceId = "recording_mic_device_id";
@@ -100,41 +100,41 @@ internal static class SettingsKeys
     // use that path and the UI contract is frozen.
     public const string AnthropicApiKey = "anthropic_api_key";
     /// <summary>
-    /// Anti-distraction appearance mode (PR #54): "system" | "light" | "dark".
+    /// Anti-distraction appearance mode: "system" | "light" | "dark".
     /// Read at Window.Loaded for the boot-time blur, and watched in real
     /// time by <see cref="Utilities.SystemThemeWatcher"/> when in "system"
     /// mode. Default "system".
     /// </summary>
     public const string Appearance = "appearance";
     /// <summary>
-    /// V18 PR7: which bottom-tab the main window is on (workflows / settings /
+    /// Which bottom-tab the main window is on (workflows / settings /
     /// help / workspace / external / support / profile / capture / recording
     /// / ai). Persisted as a plain string (no enum) so unknown values from a
     /// newer build fall back gracefully. Read in
     /// <c>MainWindow.OnLoaded</c>, written from every bottom-tab click.
     /// </summary>
     public const string LastMainSection = "last_main_section";
-    // IPC contract (uppdrag D): fältet meddelas i cloud_set_settings-bodyn
+    // IPC contract: fältet meddelas i cloud_set_settings-bodyn
     // EXAKTA namespacet "general.menuBarIcon" — usage/sop confirmerar samma
     // string mot backend idag; tidiga "menu_bar_icon"-påståendet var FELAKTIGT
     // och avvärjs här (kollisionsvakt live-verifierat 2026-06-08).
     public const string MenuBarIcon = "general.menuBarIcon";
 
     /// <summary>
-    /// Opt-in PII crash reports via Sentry (PR #55). Default off. The app
+    /// Opt-in PII crash reports via Sentry. Default off. The app
     /// never tries to initialise Sentry unless this flips to <c>true</c>
     /// AND a DSN is baked in. Read at startup; the Settings toggle applies
     /// it at once through <c>CrashReporting.SetAllowed</c>.
     /// </summary>
     public const string CrashReportsEnabled = "crash_reports_enabled";
 
-    // Drawings — Bilduppmärkning. Respekteras helt av Drawings-funktionen
-    // (Pulse B). Cap default: 1000 MB.
+    // Drawings — Bilduppmärkning. Respekteras helt av Drawings-funktionen.
+    // Cap default: 1000 MB.
     public const string DrawingsEnabled = "drawings_enabled";
     public const string DrawingsStorageCapMb = "drawings_storage_cap_mb";
     public const string DrawingsLastProjectId = "drawings_last_project_id";
 
-    // Pulse E D2 (skarpa PR 5a, 2026-06-09): terms/user-agreement.
+    // Terms/user-agreement.
     // Auto-popup vid login-första, samma mönster som origin (App.loginWindow.bind).
     // Versionstrack: senast accepterade lokalt + senast synkat till server.
     // Server-side track-individual: cloud_set_setting("agreement_accepted", v).

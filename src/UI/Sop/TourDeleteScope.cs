@@ -1,7 +1,7 @@
 namespace MelbeNor.UI.Sop;
 
 /// <summary>
-/// B11 (uppdrag r) — what the user wants deleted when they pick "ta bort" from
+/// What the user wants deleted when they pick "ta bort" from
 /// the SOP Recorder context menu (Session, Tour list, or Materials list).
 /// </summary>
 internal enum TourDeleteScope
