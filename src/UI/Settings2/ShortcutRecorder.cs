@@ -215,7 +215,7 @@ internal sealed class ShortcutRecorder : StackPanel
             // is never added to the combo, so Win alone is rejected here and Win+Ctrl records as
             // Ctrl only.
             var mods = Keyboard.Modifiers;
-            if (mods == ModifierKeys.None)
+            if ((mods & (ModifierKeys.Control | ModifierKeys.Shift | ModifierKeys.Alt)) == ModifierKeys.None)
             {
                 liveLbl.Text = "⚠ Must include Ctrl, Shift, or Alt";
                 return;
