@@ -15,8 +15,9 @@ internal interface IDataTransferManagerInterop
 {
     /// <summary>
     /// Declaration order is the COM vtable order after IUnknown, so reordering these two methods
-    /// calls the wrong native slot.
+    /// calls the wrong native slot. Built-in COM marshalling can't return a projected WinRT
+    /// class, so the raw pointer comes back for <see cref="DataTransferManager.FromAbi"/>.
     /// </summary>
-    DataTransferManager GetForWindow(nint appWindow, [In] ref Guid riid);
+    nint GetForWindow(nint appWindow, [In] ref Guid riid);
     void ShowShareUIForWindow(nint appWindow);
 }
