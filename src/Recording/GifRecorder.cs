@@ -146,8 +146,54 @@ internal sealed class GifRecorder : IDisposable
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(scaled));
         }
 
-        encoder.Save(fs);
+        fs.Write(SaveWithFrameDelay(encoder, opts.Fps));
         return opts.OutputPath;
+    }
+
+    /// <summary>
+    /// GifBitmapEncoder writes no frame metadata, so the delay of each frame's Graphic Control
+    /// Extension (in hundredths of a second) is set in the encoded bytes, adding the extension
+    /// before an image that has none. An Fps below 1 is treated as 1.
+    /// </summary>
+    internal static byte[] SaveWithFrameDelay(System.Windows.Media.Imaging.GifBitmapEncoder encoder, int fps)
+    {
+        using var encoded = new MemoryStream();
+        encoder.Save(encoded);
+        var gif = encoded.ToArray();
+        var delay = (int)Math.Round(100d / Math.Max(1, fps));
+        using var output = new MemoryStream(gif.Length + 1024);
+        // Header and logical screen descriptor (13 bytes), then the global colour table if its
+        // flag is set.
+        int pos = 13 + ((gif[10] & 0x80) != 0 ? 3 << ((gif[10] & 7) + 1) : 0);
+        output.Write(gif, 0, pos);
+        bool hasControl = false;
+        while (pos < gif.Length && gif[pos] != 0x3B)
+        {
+            int start = pos;
+            if (gif[pos] == 0x21)
+            {
+                // Extension: introducer and label, then data sub-blocks.
+                if (gif[pos + 1] == 0xF9)
+                {
+                    hasControl = true;
+                    gif[pos + 4] = (byte)delay;
+                    gif[pos + 5] = (byte)(delay >> 8);
+                }
+                pos += 2;
+            }
+            else
+            {
+                // Image descriptor (10 bytes), local colour table, LZW code size, then data sub-blocks.
+                if (!hasControl) output.Write([0x21, 0xF9, 4, 0, (byte)delay, (byte)(delay >> 8), 0, 0]);
+                hasControl = false;
+                pos += 11 + ((gif[pos + 9] & 0x80) != 0 ? 3 << ((gif[pos + 9] & 7) + 1) : 0);
+            }
+            while (gif[pos] != 0) pos += gif[pos] + 1;
+            pos++;
+            output.Write(gif, start, pos - start);
+        }
+        output.WriteByte(0x3B);
+        return output.ToArray();
     }
 
     public void Dispose()

@@ -185,7 +185,7 @@ internal sealed class MfVideoWriter : IDisposable
             catch { /* skip bad frame */ }
         }
         // With no readable frames, the empty file created above remains.
-        if (encoder.Frames.Count > 0) encoder.Save(output);
+        if (encoder.Frames.Count > 0) output.Write(GifRecorder.SaveWithFrameDelay(encoder, _opts.Fps));
     }
 
     public void Dispose()
